@@ -175,7 +175,7 @@ internal sealed class BeltLoop
         foreach (Run run in All)
         {
             // An open run's end is looked at again once its check time has come.
-            if (!run.Loop && run.Kind != End.None && now >= run.CheckAt) _game.Look(run);
+            if (!run.Loop && run.Kind != End.Join && now >= run.CheckAt) _game.Look(run);
             Move(run, dt);
         }
     }
@@ -257,7 +257,7 @@ internal sealed class BeltLoop
                 if (Waits.Count > 0) want = WaitAt(run, item, was, want);
                 // The front item announces itself to a filter at the run's end once it is near it.
                 {
-                    if (alone && !run.Loop && run.Kind == End.None)
+                    if (alone && !run.Loop && run.Kind == End.Join)
                     {
                         Belt? narrower = run.Join!.Filter;
                         // Within 0.4 m of the end, measured from the item's front edge, the filter
@@ -270,7 +270,7 @@ internal sealed class BeltLoop
                     }
                     if (alone && !run.Loop && want > EndLimit(run, item))
                     {
-                        if (run.Kind == End.None)
+                        if (run.Kind == End.Join)
                         {
                             // The part of the step past the end is carried onto the next belt; if
                             // the hand-over fails the item waits at the join.
@@ -288,7 +288,6 @@ internal sealed class BeltLoop
                             else if (_now - item.EndSince > 3f)
                             {
                                 _game.Dropped(item);
-                                items.RemoveAt(i);
                                 continue;
                             }
                         }
@@ -296,7 +295,6 @@ internal sealed class BeltLoop
                         {
                             item.Speed = speed;
                             _game.Fell(item, run, runs.Tangent(runs.Length) * speed);
-                            items.RemoveAt(i);
                             continue;
                         }
                         // Walled and other ends stop the item at its end limit; an Air end may go

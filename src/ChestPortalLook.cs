@@ -103,7 +103,7 @@ namespace ConveyorBelts
             {
                 if (!hit.collider || hit.collider.isTrigger) continue;
                 var piece = hit.collider.GetComponentInParent<Piece>();
-                if (!piece || hit.distance >= best || ChestPortal.KindOf(piece.gameObject) == ChestPortal.Kind.None) continue;
+                if (!piece || hit.distance >= best || ChestPortal.KindOf(piece.gameObject) == ChestPortal.HostKind.None) continue;
                 find = piece; best = hit.distance;
             }
             return find;

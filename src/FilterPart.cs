@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace ConveyorBelts
@@ -615,6 +616,18 @@ namespace ConveyorBelts
             if (track) { track.anchorMin = Vector2.zero; track.anchorMax = Vector2.one;
                          track.GetComponent<Image>().color = new Color(0, 0, 0, 0.4f); }
             return bar;
+        }
+    }
+
+    // Tells the part under the mouse of each wheel notch: +1 down the list, -1 up it.
+    internal class WheelArea : MonoBehaviour, IScrollHandler
+    {
+        public Action<int> OnWheel;
+
+        public void OnScroll(PointerEventData eventData)
+        {
+            int notches = Mathf.RoundToInt(eventData.scrollDelta.y);
+            for (int i = 0; i < Math.Abs(notches); i++) OnWheel?.Invoke(-Math.Sign(notches));
         }
     }
 }

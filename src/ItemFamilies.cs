@@ -1,3 +1,8 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Logger = Jotunn.Logger;
+
 namespace ConveyorBelts;
 
 /// Named item families: what each machine takes, and a handful of categories

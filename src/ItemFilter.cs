@@ -1,3 +1,8 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Logger = Jotunn.Logger;
+
 namespace ConveyorBelts;
 
 /// <summary>A list of item names set in the settings window; an entry can also be a named family

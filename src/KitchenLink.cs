@@ -349,7 +349,7 @@ namespace ConveyorBelts
         {
             if (_station is FoodStation.Crafting crafting) { StartMake(crafting, store, book); return; }
             FoodStation.Slots slots = (FoodStation.Slots)_station;
-            ChefCues.Cue cue = slots.IsFermenter ? ChefCues.Cue.Drying : ChefCues.Cue.Off;
+            ChefCues.Cue cue = slots.IsFermenter ? ChefCues.Cue.Tap : ChefCues.Cue.Off;
             List<string> raws = new List<string>();
             // A station with finished food has it taken off first. Raws are only put on when
             // nothing is ready.

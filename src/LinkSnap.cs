@@ -253,8 +253,8 @@ namespace ConveyorBelts
             // A snap the game already made between a chest or machine and a link is kept: best
             // then starts at MaxValue, so only a pairing found here can replace it.
             bool kept = __result && a && b && b.parent && (holder
-                ? b.parent.GetComponent<Link>()
-                : b.parent.Find(HolderName));
+                ? (bool)b.parent.GetComponent<Link>()
+                : (bool)b.parent.Find(HolderName));
             // An unrelated snap the game found sets the distance to beat; with none, anything
             // within reach wins.
             float best = __result && !kept && a && b ? Vector3.Distance(a.position, b.position) : float.MaxValue;

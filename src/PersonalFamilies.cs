@@ -186,7 +186,7 @@ namespace ConveyorBelts
                 // are kept.
                 if (package.ReadInt() != Version)
                     return;
-                for (var count = package.ReadInt(), i = 0; i < count; ++i)
+                for (int count = package.ReadInt(), i = 0; i < count; ++i)
                     _copies.Add(FilterList.ReadCopy(package));
             }
             catch (Exception exception)

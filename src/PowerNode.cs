@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace ConveyorBelts
 {
-    public enum PowerKind { Belt, Ramp, Corner, ItemFilter, Grinder, Link, PowerMill, Upgrader, DropFloor }
+    public enum PowerKind { Belt, Ramp, Corner, ItemFilter, Grinder, Link, PowerMill, Upgrader, DropFloor, TrashBox, RopeDrivePost, TrashBin, Cookbook }
 
     // The part that belongs to every conveyor, link and power mill. Whether a
     // conveyor runs is read from the network it is in.
