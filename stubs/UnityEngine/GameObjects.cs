@@ -54,6 +54,24 @@ namespace UnityEngine
 
         public bool activeSelf => engineActiveSelf;
 
+        // A holder kept inactive so the prefabs under it never wake; asked for their components, the prefabs answer by
+        // their own active state, as prefab assets do.
+        [NonSerialized] internal bool engineAssetHolder;
+
+        private bool ActiveForQuery
+        {
+            get
+            {
+                if (engineDestroyed) return false;
+                for (var t = transform; t != null; t = t.parent)
+                {
+                    if (t.gameObject.engineAssetHolder) return true;
+                    if (!t.gameObject.engineActiveSelf) return false;
+                }
+                return true;
+            }
+        }
+
         public bool activeInHierarchy
         {
             get
@@ -156,7 +174,7 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) return default;
+            if (!includeInactive && !ActiveForQuery) return default;
             return FirstInChildren<T>(this, includeInactive);
         }
 
@@ -188,7 +206,7 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
         {
             result.Clear();
-            if (!includeInactive && !activeInHierarchy) return;
+            if (!includeInactive && !ActiveForQuery) return;
             AllInChildren(this, includeInactive, result);
         }
 
