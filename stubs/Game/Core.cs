@@ -14,9 +14,15 @@ public static class StringExtensionMethods
                 hash = (hash ^ (c & 0xFFu)) * 16777619u;
                 hash = (hash ^ (uint)(c >> 8)) * 16777619u;
             }
+            s_names.TryAdd((int)hash, str);
             return (int)hash;
         }
     }
+
+    // The strings hashed so far by their hash, so a host can name a ZDO's keys.
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<int, string> s_names = new System.Collections.Concurrent.ConcurrentDictionary<int, string>();
+
+    public static string GetHashName(int hash) => s_names.TryGetValue(hash, out string name) ? name : null;
 }
 
 public static class Utils

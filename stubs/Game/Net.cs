@@ -201,6 +201,14 @@ public partial class ZDO
 
     public ZDOID GetZDOID(int hash) => Take(hash, ZDOID.None);
 
+    // Every stored value by its key's hash, for the host's console.
+    public List<KeyValuePair<int, object>> GetValues()
+    {
+        List<KeyValuePair<int, object>> all = new List<KeyValuePair<int, object>>();
+        foreach (Dictionary<int, object> map in m_values.Values) all.AddRange(map);
+        return all;
+    }
+
     // Writes the whole object, values by type, for a world file.
     internal void Save(ZPackage pkg)
     {
@@ -528,7 +536,8 @@ public partial class ZDOMan
             if (m_objectsByID.ContainsKey(zdo.m_uid)) continue;
             Add(zdo);
             m_loaded.Add(zdo);
-            if (zdo.m_uid.UserID == s_sessionID && zdo.m_uid.ID >= m_nextUid) m_nextUid = zdo.m_uid.ID + 1;
+            // New objects are numbered after every loaded one, so an object's number stays its own across saves.
+            if (zdo.m_uid.ID >= m_nextUid) m_nextUid = zdo.m_uid.ID + 1;
         }
     }
 }
@@ -892,6 +901,8 @@ public partial class ZNet : MonoBehaviour
         ZPackage pkg = new ZPackage();
         pkg.Write(m_netTime);
         m_zdoMan.Save(pkg);
+        pkg.Write((bool)Player.m_localPlayer);
+        if (Player.m_localPlayer) Player.m_localPlayer.SaveData(pkg);
         File.WriteAllBytes(m_worldFile, pkg.GetArray());
     }
 
@@ -902,6 +913,7 @@ public partial class ZNet : MonoBehaviour
         ZPackage pkg = new ZPackage(File.ReadAllBytes(m_worldFile));
         m_netTime = pkg.ReadDouble();
         m_zdoMan.Load(pkg);
+        if (pkg.GetPos() < pkg.Size() && pkg.ReadBool() && Player.m_localPlayer) Player.m_localPlayer.LoadData(pkg);
         return true;
     }
 

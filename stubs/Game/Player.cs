@@ -171,6 +171,50 @@ public partial class Player : Humanoid
 
     public float GetMaxCarryWeight() => m_maxCarryWeight;
 
+    // What the player's aim rests on: the first thing other than the player that the camera's ray hits, within reach.
+    public GameObject GetHoverObject()
+    {
+        Transform aim = GameCamera.instance ? GameCamera.instance.transform : (m_eye ? m_eye : transform);
+        Vector3 eye = m_eye ? m_eye.position : transform.position + Vector3.up * 1.6f;
+        int mask = ~LayerMask.GetMask("ghost", "Ignore Raycast", "character_trigger", "WaterVolume", "smoke", "blocker", "pathblocker", "viewblock", "skybox");
+        RaycastHit[] hits = Physics.RaycastAll(aim.position, aim.forward, 50f, mask, QueryTriggerInteraction.Ignore);
+        Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+        foreach (RaycastHit hit in hits)
+        {
+            if (hit.collider.GetComponentInParent<Player>() == this) continue;
+            return (hit.point - eye).magnitude <= m_maxInteractDistance ? hit.collider.gameObject : null;
+        }
+        return null;
+    }
+
+    // The player's own data, kept with the world: where they stand, their inventory and their custom data.
+    internal void SaveData(ZPackage pkg)
+    {
+        pkg.Write(transform.position);
+        pkg.Write(transform.rotation);
+        m_inventory.Save(pkg);
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> pair in m_customData)
+        {
+            pkg.Write(pair.Key);
+            pkg.Write(pair.Value);
+        }
+    }
+
+    internal void LoadData(ZPackage pkg)
+    {
+        transform.position = pkg.ReadVector3();
+        transform.rotation = pkg.ReadQuaternion();
+        m_inventory.Load(pkg);
+        m_customData.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            string key = pkg.ReadString();
+            m_customData[key] = pkg.ReadString();
+        }
+    }
+
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
 
     private void LearnMaterials()
