@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -45,7 +43,7 @@ public class StartTests
     [Fact]
     public void Start_ListsEveryPieceWithItsCost_AndSnapsABeltEndToEnd()
     {
-        string output = RunExample("pieces\nbuild piece_conveyorbelt 0 0 0\nbuild piece_conveyorbelt 0 0 2.3\nquit\n");
+        string output = Start.Run("pieces\nbuild piece_conveyorbelt 0 0 0\nbuild piece_conveyorbelt 0 0 2.3\nquit\n");
         string[] lines = output.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
 
         foreach ((string pieces, string cost) in Expected)
@@ -55,28 +53,5 @@ public class StartTests
         }
         Assert.Matches(new Regex(@"placed piece_conveyorbelt #\d+ at \(0, 0, 0\) yaw 0"), output);
         Assert.Matches(new Regex(@"placed piece_conveyorbelt #\d+ at \(0, 0, 2\) yaw 0"), output);
-    }
-
-    // Runs the built example in a fresh working folder with the lines as its input; gives what it printed.
-    private static string RunExample(string input)
-    {
-        var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar));
-        string exe = System.IO.Path.Combine(here.Parent.Parent.Parent.Parent.FullName, "example", "bin", here.Parent.Name, here.Name, "Example.dll");
-        string folder = Directory.CreateTempSubdirectory("start-").FullName;
-        var start = new ProcessStartInfo("dotnet", $"\"{exe}\"")
-        {
-            WorkingDirectory = folder,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        using Process process = Process.Start(start);
-        process.StandardInput.Write(input);
-        process.StandardInput.Close();
-        var error = process.StandardError.ReadToEndAsync();
-        string output = process.StandardOutput.ReadToEnd();
-        Assert.True(process.WaitForExit(120_000), "the example did not finish");
-        Directory.Delete(folder, true);
-        return output + error.Result;
     }
 }
