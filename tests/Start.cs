@@ -9,14 +9,14 @@ namespace ConveyorBelts.Tests;
 internal static class Start
 {
     // Runs the built example with the lines as its input, in the given working folder (a fresh one when none is
-    // given, removed afterwards); gives what it printed.
-    public static string Run(string input, string folder = null)
+    // given, removed afterwards), with the arguments given (such as --world FILE); gives what it printed.
+    public static string Run(string input, string folder = null, string args = "")
     {
         var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar));
         string exe = System.IO.Path.Combine(here.Parent.Parent.Parent.Parent.FullName, "example", "bin", here.Parent.Name, here.Name, "Example.dll");
         bool fresh = folder == null;
         folder ??= Directory.CreateTempSubdirectory("start-").FullName;
-        var start = new ProcessStartInfo("dotnet", $"\"{exe}\"")
+        var start = new ProcessStartInfo("dotnet", $"\"{exe}\" {args}")
         {
             WorkingDirectory = folder,
             RedirectStandardInput = true,
