@@ -101,7 +101,7 @@ public static partial class Program
                 foreach (ZDO zdo in found) Say(w[1] + " #" + zdo.m_uid.ID + " at " + Text(zdo.GetPosition()) + " yaw " + Yaw(zdo.GetRotation()));
                 break;
             case "screen":
-                Screen(w.Length > 1 ? w[1] : null);
+                Screen(w.Length > 1 ? w[1] : null, w.Length > 2 && w[2] == "turned");
                 break;
             case "ui":
                 List<Component> shown = Window();
@@ -139,9 +139,14 @@ public static partial class Program
                 else Say("no key named " + w[1]);
                 break;
             case "config":
-                ConfigEntryBase entry = s_plugin.Config[w[1], w[2]];
-                if (w.Length > 3) entry.SetSerializedValue(Rest(line, 3));
-                Say("[" + w[1] + "] " + w[2] + " = " + entry.GetSerializedValue());
+                // A section with a space in it is typed in quotes: config "Power costs" BeltCost 2
+                int k = 1;
+                string section = w[1];
+                while (section.StartsWith("\"") && (section.Length == 1 || !section.EndsWith("\""))) section += " " + w[++k];
+                section = section.Trim('"');
+                ConfigEntryBase entry = s_plugin.Config[section, w[k + 1]];
+                if (w.Length > k + 2) entry.SetSerializedValue(Rest(line, k + 2));
+                Say("[" + section + "] " + w[k + 1] + " = " + entry.GetSerializedValue());
                 break;
             case "save":
                 if (ZNet.m_worldFile == "")
@@ -359,27 +364,34 @@ public static partial class Program
         if (go.TryGetComponent(out Character body)) Say("  health: " + Round(body.GetHealth()) + " / " + Round(body.GetMaxHealth()));
     }
 
-    // What the last frame drew within the camera's view, grouped by name.
-    private static void Screen(string name)
+    // What the last frame drew within the camera's view, grouped by name (turned: with each one's rotation), and the
+    // lights that lit it.
+    private static void Screen(string name, bool turned)
     {
         Camera camera = s_camera.GetComponent<Camera>();
         float tanV = Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
         float tanH = tanV * 16f / 9f;
         Quaternion back = Quaternion.Inverse(s_camera.rotation);
+        bool InView(Vector3 at)
+        {
+            Vector3 p = back * (at - s_camera.position);
+            return p.z > camera.nearClipPlane && p.z < camera.farClipPlane && Math.Abs(p.x) <= p.z * tanH + 1f && Math.Abs(p.y) <= p.z * tanV + 1f;
+        }
         var groups = Graphics.LastFrame
             .Where(d => name == null || d.Name == name)
-            .Where(d =>
-            {
-                Vector3 p = back * (d.Position - s_camera.position);
-                return p.z > camera.nearClipPlane && p.z < camera.farClipPlane && Math.Abs(p.x) <= p.z * tanH + 1f && Math.Abs(p.y) <= p.z * tanV + 1f;
-            })
+            .Where(d => InView(d.Position))
             .GroupBy(d => d.Name)
             .OrderBy(g => g.Key);
         bool any = false;
         foreach (var group in groups)
         {
             any = true;
-            Say(group.Key + " x" + group.Count() + ": " + string.Join(" ", group.Take(12).Select(d => Text(d.Position))) + (group.Count() > 12 ? " ..." : ""));
+            Say(group.Key + " x" + group.Count() + ": " + string.Join(" ", group.Take(12).Select(d => Text(d.Position) + (turned ? " turned " + Text(d.Matrix.rotation.eulerAngles) : ""))) + (group.Count() > 12 ? " ..." : ""));
+        }
+        foreach (Light light in Object.FindObjectsOfType<Light>().Where(l => l.isActiveAndEnabled && (name == null || l.name == name) && InView(l.transform.position)))
+        {
+            any = true;
+            Say("light " + light.name + ": " + Text(light.transform.position) + " intensity " + Round(light.intensity));
         }
         if (!any) Say("nothing drawn" + (name != null ? " named " + name : "") + " in view");
     }
