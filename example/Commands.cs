@@ -139,8 +139,11 @@ public static partial class Program
                 else Say("no key named " + w[1]);
                 break;
             case "config":
+                // A section with a space is written in quotes: config "Chest portal" ChestPortalMaxRange 40
+                string[] quoted = line.Split('"');
+                if (quoted.Length > 2) w = new[] { w[0], quoted[1] }.Concat(quoted[2].Split((char[])null, StringSplitOptions.RemoveEmptyEntries)).ToArray();
                 ConfigEntryBase entry = s_plugin.Config[w[1], w[2]];
-                if (w.Length > 3) entry.SetSerializedValue(Rest(line, 3));
+                if (w.Length > 3) entry.SetSerializedValue(quoted.Length > 2 ? Rest(quoted[2], 1) : Rest(line, 3));
                 Say("[" + w[1] + "] " + w[2] + " = " + entry.GetSerializedValue());
                 break;
             case "save":

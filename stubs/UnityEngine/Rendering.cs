@@ -957,7 +957,8 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        // A device that takes draw calls (the renderer records them), so src submits its meshes.
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan;
     }
 
     public static class QualitySettings
