@@ -238,7 +238,7 @@ public abstract class SettingsWindow : MonoBehaviour
 
   internal static void Mark(Button b, string text, bool chosen)
   {
-    var t = b.GetComponentInChildren<Text>();
+    var t = b.GetComponentInChildren<Text>(true);
     t.text = chosen ? "> " + text + " <" : text;
     t.color = chosen ? GUIManager.Instance.ValheimOrange : Color.white;
   }

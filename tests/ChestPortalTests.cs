@@ -51,6 +51,22 @@ public class ChestPortalTests
         Assert.Contains("  inventory: Wood x50, Wood x10, Stone x20\n", output);
     }
 
+    // Job 4 as far as it goes without kitchen links: on a powered link the portal only takes what
+    // they ask for, so with none it takes nothing, and its window shows that line for the mode.
+    [Fact]
+    public void LinkPortal_TakesNothingWithoutKitchenLinksAsking_AndItsWindowSaysSo()
+    {
+        string output = Start.Run("build piece_conveyorlink 4 0 3\nbuild piece_conveyorchestportal 3.5 0.7 3\nbuild piece_powermill 4 0 5.5\n"
+            + "build piece_chest_wood 0 0 3\nbuild piece_conveyorchestportal 0 0.4 2.65\nput 0.5 0.7 3 Wood 20\nwait 2.5\n"
+            + "look #3\nuse #3\nwait 0.1\nui\nshow #5\nquit\n");
+
+        Assert.Contains("Takes only the fuel kitchen links down the belt ask for (with a cookbook)\nOn: Conveyor link\nReaches: 1 portal", output);
+        Assert.Contains("4 text \"Takes only the fuel kitchen links down the belt ask for, with a cookbook. Gives nothing.\"", output);
+        Assert.Contains("10 slider 80 (5 to 80)", output);
+        Assert.Contains("  inventory: Wood x20\n", output);
+        Assert.DoesNotContain("error:", output);
+    }
+
     [Fact]
     public void RemovingTheChest_RemovesItsPortal()
     {
