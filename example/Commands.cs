@@ -362,6 +362,7 @@ public static partial class Program
             Say("  inventory: " + (inventory.GetAllItems().Count == 0 ? "empty" : string.Join(", ", inventory.GetAllItems().Select(i => (i.m_dropPrefab ? i.m_dropPrefab.name : i.m_shared.m_name) + " x" + i.m_stack))));
         }
         if (go.TryGetComponent(out Character body)) Say("  health: " + Round(body.GetHealth()) + " / " + Round(body.GetMaxHealth()));
+        foreach (Animator animator in go.GetComponentsInChildren<Animator>().Where(a => a.CurrentState != "")) Say("  " + animator.name + " plays " + animator.CurrentState);
     }
 
     // What the last frame drew within the camera's view, grouped by name (turned: with each one's rotation), and the

@@ -1,4 +1,4 @@
-// Stand-in for Unity's ParticleSystem (its settings and emitted particles, not simulated further) and Animator (parameters and triggers).
+// Stand-in for Unity's ParticleSystem (its settings and emitted particles, not simulated further) and Animator (parameters, and triggers that move it into the state of their name).
 using System;
 using System.Collections.Generic;
 
@@ -130,17 +130,21 @@ namespace UnityEngine
     public partial class Animator : Behaviour
     {
         private static readonly Dictionary<string, int> s_hashes = new Dictionary<string, int>();
+        private static readonly Dictionary<int, string> s_names = new Dictionary<int, string>();
+        private static readonly List<Animator> s_live = new List<Animator>();
 
         private bool m_ApplyRootMotion;
         private bool m_FireEvents = true;
         [NonSerialized] private readonly Dictionary<int, float> m_Floats = new Dictionary<int, float>();
-        [NonSerialized] private readonly HashSet<int> m_Triggers = new HashSet<int>();
+        [NonSerialized] private readonly List<int> m_Triggers = new List<int>();
+        [NonSerialized] private int m_State;
 
         public static int StringToHash(string name)
         {
             if (s_hashes.TryGetValue(name, out int id)) return id;
             uint h = 2166136261;
             foreach (char c in name) h = (h ^ c) * 16777619;
+            s_names[(int)h] = name;
             return s_hashes[name] = (int)h;
         }
 
@@ -160,9 +164,29 @@ namespace UnityEngine
 
         public float GetFloat(int id) => m_Floats.TryGetValue(id, out var v) ? v : 0f;
 
-        public void SetTrigger(string name) => m_Triggers.Add(StringToHash(name));
+        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
 
-        public void SetTrigger(int id) => m_Triggers.Add(id);
+        public void SetTrigger(int id)
+        {
+            if (!m_Triggers.Contains(id)) m_Triggers.Add(id);
+        }
+
+        // The state it plays: each state is named after the trigger that leads into it ("" before any).
+        public string CurrentState => s_names.TryGetValue(m_State, out string name) ? name : "";
+
+        internal override void BecameLive() => s_live.Add(this);
+
+        internal override void BecameDead() => s_live.Remove(this);
+
+        // The frame's animation step: every live animator takes up the triggers set since, each one moving it into its state.
+        internal static void Evaluate()
+        {
+            foreach (Animator animator in s_live.ToArray())
+            {
+                foreach (int id in animator.m_Triggers) animator.m_State = id;
+                animator.m_Triggers.Clear();
+            }
+        }
 
     }
 }

@@ -64,7 +64,7 @@ namespace UnityEngine
             if (s_liveSet.Remove(b)) s_live.Remove(b);
         }
 
-        // Runs one frame: Start for new behaviours, FixedUpdate and the physics step, Update, due Invoke calls,
+        // Runs one frame: Start for new behaviours, FixedUpdate and the physics step, Update, due Invoke calls, the animators' step,
         // LateUpdate, the cameras' pre-cull and drawing, and the destroys that came due.
         public static void Step(float dt)
         {
@@ -85,6 +85,7 @@ namespace UnityEngine
             RunStarts();
             Send("Update");
             RunInvokes();
+            Animator.Evaluate();
             Send("LateUpdate");
             Graphics.RenderFrame();
             Flush();
