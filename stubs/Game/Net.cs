@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
@@ -511,7 +512,7 @@ public partial class ZDOMan
         }
     }
 
-    // The objects of a loaded world that have no instance yet; ZNetScene builds them.
+    // The objects of a loaded world, or of a zone that left the active area, that have no instance yet; ZNetScene builds them.
     internal List<ZDO> Loaded => m_loaded;
 
     internal IEnumerable<ZDO> All => m_objectsByID.Values;
@@ -750,6 +751,7 @@ public partial class ZNetScene : MonoBehaviour
 
     private void Update()
     {
+        RemoveObjects();
         CreateObjects();
     }
 
@@ -803,6 +805,20 @@ public partial class ZNetScene : MonoBehaviour
     }
 
     public bool OutsideActiveArea(Vector3 point) => !ZoneSystem.InActiveArea(ZoneSystem.GetZone(point));
+
+    // Takes down the objects whose zone has left the active area; their ZDOs stay, and are built again when it comes back.
+    private void RemoveObjects()
+    {
+        if (ZDOMan.instance == null) return;
+        foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances.ToArray())
+        {
+            if (!pair.Value || ZoneSystem.InActiveArea(ZoneSystem.GetZone(pair.Value.transform.position))) continue;
+            m_instances.Remove(pair.Key);
+            pair.Value.ResetZDO();
+            Object.Destroy(pair.Value.gameObject);
+            ZDOMan.instance.Loaded.Add(pair.Key);
+        }
+    }
 
     // Builds the objects of loaded ZDOs in the active area from their prefabs.
     private void CreateObjects()
