@@ -131,7 +131,7 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, int> s_hashes = new Dictionary<string, int>();
         private static readonly Dictionary<int, string> s_names = new Dictionary<int, string>();
-        private static readonly List<Animator> s_live = new List<Animator>();
+        private static readonly List<Animator> s_animating = new List<Animator>();
 
         private bool m_ApplyRootMotion;
         private bool m_FireEvents = true;
@@ -174,14 +174,14 @@ namespace UnityEngine
         // The state it plays: each state is named after the trigger that leads into it ("" before any).
         public string CurrentState => s_names.TryGetValue(m_State, out string name) ? name : "";
 
-        internal override void BecameLive() => s_live.Add(this);
+        internal override void BecameLive() => s_animating.Add(this);
 
-        internal override void BecameDead() => s_live.Remove(this);
+        internal override void BecameDead() => s_animating.Remove(this);
 
         // The frame's animation step: every live animator takes up the triggers set since, each one moving it into its state.
         internal static void Evaluate()
         {
-            foreach (Animator animator in s_live.ToArray())
+            foreach (Animator animator in s_animating.ToArray())
             {
                 foreach (int id in animator.m_Triggers) animator.m_State = id;
                 animator.m_Triggers.Clear();
