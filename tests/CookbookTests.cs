@@ -113,6 +113,16 @@ public class MealPlanTests
     }
 
     [Fact]
+    public void New_StopsAnOrderEightStepsBelowItsCard()
+    {
+        // m0 takes m1, m1 takes m2, ... m10 takes water.
+        var plan = Plan(Book(Enumerable.Range(0, 11).Select(i => M("m" + i, 1, (i < 10 ? "m" + (i + 1) : "water", 1))).ToArray()), ("m0", 1));
+        Assert.Equal(9, plan.Order.Count);
+        Assert.True(plan.Plans("m8"));
+        Assert.False(plan.Plans("m9"));
+    }
+
+    [Fact]
     public void Work_RoundsLackAfterHeldAndRailedUpToWholeBatches()
     {
         var plan = Plan(Book(M("stew", 2, ("broth", 3)), M("broth", 1, ("water", 1))), ("stew", 12));

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace ConveyorBelts.Tests;
@@ -32,6 +33,20 @@ public class KitchenStoreTests
         // Already holding more than asked: nothing taken, nothing given back.
         Assert.Equal(0, store.TakeRaw(Item("meat"), 10, 2));
         Assert.Equal(4, KitchenStore.Count(store.Raw, "meat"));
+    }
+
+    [Fact]
+    public void Take_TopsUpAHeldStackToItsStackSizeBeforeStartingAnother_AndKeepsMarkedItemsApart()
+    {
+        var store = new KitchenStore();
+        var meat = Item("meat");
+        meat.m_shared.m_maxStackSize = 4;
+        store.TakeRaw(meat, 3);
+        store.TakeRaw(meat, 3);
+        meat.m_cheated = true;
+        store.TakeRaw(meat, 1);
+        Assert.Equal(new[] { 4, 2, 1 }, store.Raw.Select(i => i.m_stack));
+        Assert.True(store.Raw[2].m_cheated);
     }
 
     [Fact]
