@@ -388,7 +388,7 @@ public static class Vanilla
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         go.AddComponent<BoxCollider>().size = row.Size;
-        Part(go.transform, "model", Box, Plain(row.Prefab, s_itemShader), Vector3.zero, row.Size);
+        Part(go.transform, "model", BoxMesh(row.Prefab, Vector3.one), Plain(row.Prefab, s_itemShader), Vector3.zero, row.Size);
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
         shared.m_name = Token("item", row.Prefab, row.Name);

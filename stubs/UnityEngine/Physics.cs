@@ -459,6 +459,8 @@ namespace UnityEngine
         [NonSerialized] private bool m_Sleeping;
         [NonSerialized] private Vector3 m_SleptAt;
 
+        private const float Friction = 0.6f;
+
         // A collider going away or switching off wakes the bodies, which may have rested on it.
         internal static void WakeAll()
         {
@@ -586,6 +588,10 @@ namespace UnityEngine
             if (m_Sleeping) return;
             if (m_UseGravity) m_Velocity += Physics.gravity * dt;
             var own = OwnColliders();
+            // Colliders it already overlaps (it was made inside them) do not hold it: it moves out of them freely.
+            var inside = new HashSet<Collider>();
+            for (Collider c; own.Count > 0 && (c = Physics.Touching(own, Vector3.zero, QueryTriggerInteraction.Ignore, out _, inside)) != null;) inside.Add(c);
+            bool resting = false;
             for (int axis = 1; axis < 4; axis++)
             {
                 int a = axis % 3;
@@ -593,7 +599,15 @@ namespace UnityEngine
                 if (Math.Abs(move) < 1e-7f) continue;
                 var delta = Vector3.zero;
                 delta[a] = move;
-                if (own.Count == 0 || Physics.Touching(own, delta, QueryTriggerInteraction.Ignore, out _) == null)
+                Collider hit = null;
+                while (own.Count > 0 && (hit = Physics.Touching(own, delta, QueryTriggerInteraction.Ignore, out _, inside)) != null && a == 1 && move < 0f)
+                {
+                    // Coming down on an edge that is not under its middle, it tips off: that collider does not hold it up.
+                    Vector3 middle = own[0].bounds.center, low = hit.bounds.min, high = hit.bounds.max;
+                    if (middle.x >= low.x && middle.x <= high.x && middle.z >= low.z && middle.z <= high.z) break;
+                    inside.Add(hit);
+                }
+                if (hit == null)
                 {
                     transform.position += delta;
                     continue;
@@ -604,15 +618,23 @@ namespace UnityEngine
                     float mid = (lo + hi) * 0.5f;
                     var d = Vector3.zero;
                     d[a] = move * mid;
-                    if (Physics.Touching(own, d, QueryTriggerInteraction.Ignore, out _) == null) lo = mid;
+                    if (Physics.Touching(own, d, QueryTriggerInteraction.Ignore, out _, inside) == null) lo = mid;
                     else hi = mid;
                 }
                 var done = Vector3.zero;
                 done[a] = move * lo;
                 transform.position += done;
                 var v = m_Velocity;
+                resting |= a == 1 && move < 0f;
                 v[a] = 0f;
                 m_Velocity = v;
+            }
+            // Resting on something, it slides to a stop: friction takes off Friction * g of its level speed each second.
+            var level = new Vector3(m_Velocity.x, 0f, m_Velocity.z);
+            if (resting && level.sqrMagnitude > 0f)
+            {
+                float slow = Friction * Physics.gravity.magnitude * dt;
+                m_Velocity -= level.magnitude <= slow ? level : level.normalized * slow;
             }
             // A body that has stayed put for a second falls asleep until something wakes it.
             bool still = (transform.position - before).sqrMagnitude < 1e-8f && m_Velocity.sqrMagnitude < 1e-4f;
@@ -730,7 +752,7 @@ namespace UnityEngine
 
         // The first solid collider (not one of the body's own, not ignored with them) that the body's colliders touch
         // when moved by the offset.
-        internal static Collider Touching(List<Collider> own, Vector3 offset, QueryTriggerInteraction q, out Vector3 at)
+        internal static Collider Touching(List<Collider> own, Vector3 offset, QueryTriggerInteraction q, out Vector3 at, HashSet<Collider> inside = null)
         {
             at = Vector3.zero;
             foreach (var mine in own)
@@ -739,7 +761,7 @@ namespace UnityEngine
                 c += offset;
                 foreach (var other in Collider.s_all.ToArray())
                 {
-                    if (own.Contains(other) || !Accepts(other, -1, q) || s_ignored.Contains(Key(mine, other))) continue;
+                    if (own.Contains(other) || !Accepts(other, -1, q) || s_ignored.Contains(Key(mine, other)) || inside != null && inside.Contains(other)) continue;
                     if (other.attachedRigidbody != null && other.attachedRigidbody == mine.attachedRigidbody) continue;
                     var shrunk = new Vector3(Math.Max(0f, half.x - 0.001f), Math.Max(0f, half.y - 0.001f), Math.Max(0f, half.z - 0.001f));
                     if (other.OverlapsBox(c, axes, shrunk))

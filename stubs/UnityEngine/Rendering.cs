@@ -957,7 +957,8 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        // A device that takes draw calls (Graphics keeps them for the console's screen), not the headless Null one.
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Direct3D11;
     }
 
     public static class QualitySettings
