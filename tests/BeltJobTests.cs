@@ -13,7 +13,7 @@ public class BeltJobTests
     private const string Line = "build piece_conveyorbelt 0 0 0\nbuild piece_conveyorbelt 0 0 2\nbuild piece_powermill 1.5 0 0\n";
 
     // The (x, y, z) points printed on the lines that start with the text (screen and find lines).
-    private static float[][] At(string output, string start) => output.Split('\n').Where(l => l.StartsWith(start))
+    internal static float[][] At(string output, string start) => output.Split('\n').Where(l => l.StartsWith(start))
         .SelectMany(l => Regex.Matches(l, @"\((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)").Select(m =>
             new[] { 1, 2, 3 }.Select(g => float.Parse(m.Groups[g].Value, CultureInfo.InvariantCulture)).ToArray()))
         .ToArray();
