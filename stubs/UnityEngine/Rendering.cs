@@ -957,8 +957,8 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        // A device that takes draw calls (the renderer records them), so src submits its meshes.
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan;
+        // A device that takes draw calls (Graphics keeps them for the console's screen), not the headless Null one.
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Direct3D11;
     }
 
     public static class QualitySettings
