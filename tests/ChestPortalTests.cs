@@ -41,12 +41,12 @@ public class ChestPortalTests
     public void TakePortal_PullsOneKindAtATime_FromTheGivePortalsChest_WithAFlight()
     {
         string output = Start.Run(TwoChests + "use #5\nclick Take\nclick X\nput 0.5 0.7 3 Wood 60\nput 0.5 0.7 3 Stone 20\n"
-            + "goto 1.5 0 0\nwait 1\nshow #3\nscreen box\nwait 0.2\nscreen box\nwait 2.3\nshow #2\nshow #3\nquit\n");
+            + "goto 1.5 0 0\nwait 1\nshow #3\nscreen Wood\nwait 0.2\nscreen Wood\nwait 2.3\nshow #2\nshow #3\nquit\n");
 
         // One pull in the first second: a stack of wood, no stone yet; its flight is drawn (a gap of
         // 0.15 s between the two halves, so one of two looks 0.2 s apart sees it).
         Assert.Matches(new Regex(@"> show #3\n.*\n.*\n  inventory: Wood x50\n"), output);
-        Assert.Matches(new Regex(@"> screen box\nbox x\d: \("), output);
+        Assert.Matches(new Regex(@"> screen Wood\nWood x\d: \("), output);
         Assert.Matches(new Regex(@"> show #2\n.*\n.*\n  inventory: empty\n"), output);
         Assert.Contains("  inventory: Wood x50, Wood x10, Stone x20\n", output);
     }
