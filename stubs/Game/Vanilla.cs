@@ -632,7 +632,7 @@ public static class Vanilla
         }
     }
 
-    // A creature: its body (a capsule on the character layer with a rigidbody), a "Visual" with an Animator, a skinned body and the bones, and what it drops.
+    // A creature: its body (a capsule on the character layer with a rigidbody), a "Visual" with an Animator, a skinned body and the bones, its corpse, and what it drops.
     private static void MakeCreature(CreatureRow row)
     {
         GameObject go = NewPrefab(row.Prefab, "character");
@@ -662,6 +662,12 @@ public static class Vanilla
         character.m_name = Token("enemy", row.Prefab, row.Name);
         character.m_health = row.Health;
         character.m_eye = eye;
+        // The death leaves the body lying as a corpse: a ragdoll with its view, made by the death effects.
+        GameObject corpse = NewPrefab(row.Prefab + "_ragdoll", "Default");
+        corpse.AddComponent<ZNetView>();
+        corpse.AddComponent<Ragdoll>();
+        Part(corpse.transform, "body", Box, renderer.sharedMaterials[0], new Vector3(0f, row.Radius, 0f), new Vector3(2f * row.Radius, 2f * row.Radius, row.Height));
+        character.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = corpse } };
         CharacterDrop drops = go.AddComponent<CharacterDrop>();
         foreach (string entry in row.Drops.Split(',', System.StringSplitOptions.RemoveEmptyEntries))
         {

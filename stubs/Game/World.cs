@@ -130,6 +130,8 @@ public partial class ClutterSystem : MonoBehaviour
     private float m_distance = 10f;
     private readonly Dictionary<Vector2i, bool> m_grass = new Dictionary<Vector2i, bool>();
     private Vector2i m_builtAround = new Vector2i(int.MinValue, int.MinValue);
+    private Mesh m_grassMesh;
+    private Material m_grassMaterial;
 
     public static ClutterSystem instance => s_instance;
 
@@ -151,6 +153,24 @@ public partial class ClutterSystem : MonoBehaviour
         m_builtAround = around;
         m_grass.Clear();
         Place(Player.m_localPlayer.transform.position, m_distance);
+    }
+
+    // Draws the grass where it grows, a patch a cell, on the ground.
+    private void LateUpdate()
+    {
+        if (!m_grassMesh)
+        {
+            m_grassMesh = new Mesh { name = "grass" };
+            m_grassMaterial = new Material(new Shader("Custom/Grass"));
+        }
+        foreach (KeyValuePair<Vector2i, bool> cell in m_grass)
+        {
+            if (!cell.Value) continue;
+            Vector3 p = new Vector3(cell.Key.x * c_grassSpacing, 0f, cell.Key.y * c_grassSpacing);
+            Heightmap hmap = Heightmap.FindHeightmap(p);
+            if (hmap) p.y = hmap.GetHeight(p);
+            Graphics.RenderMesh(new RenderParams(m_grassMaterial), m_grassMesh, 0, Matrix4x4.TRS(p, Quaternion.identity, Vector3.one));
+        }
     }
 
     private static Vector2i Cell(Vector3 p) => new Vector2i(Mathf.RoundToInt(p.x / c_grassSpacing), Mathf.RoundToInt(p.z / c_grassSpacing));
