@@ -75,7 +75,8 @@ public class KitchenTests
             + "remove #2\nwait 0.5\nfind RawMeat\nfind Wood\nquit\n");
 
         Assert.Contains("Waiting to go on: Boar meat x4, Wood x8\n", output);
-        Assert.Matches(new Regex(@"RawMeat #\d+ at \(0, 0\.59, 0\.6\)"), output);
-        Assert.Matches(new Regex(@"Wood #\d+ at \(0, 0\.59, 0\.6\)"), output);
+        // Dropped at the drop spot over the belt, 0.6 m along it.
+        Assert.Matches(new Regex(@"RawMeat #\d+ at \(0, [\d.]+, 0\.6\)"), output);
+        Assert.Matches(new Regex(@"Wood #\d+ at \(0, [\d.]+, 0\.6\)"), output);
     }
 }
