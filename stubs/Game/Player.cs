@@ -171,13 +171,14 @@ public partial class Player : Humanoid
 
     public float GetMaxCarryWeight() => m_maxCarryWeight;
 
-    // What the player's aim rests on: the first thing other than the player that the camera's ray hits, within reach.
+    // What the player's aim rests on: the first thing other than the player that the camera's ray hits, within reach;
+    // trigger colliders too (such as hover boxes), but not effect areas.
     public GameObject GetHoverObject()
     {
         Transform aim = GameCamera.instance ? GameCamera.instance.transform : (m_eye ? m_eye : transform);
         Vector3 eye = m_eye ? m_eye.position : transform.position + Vector3.up * 1.6f;
-        int mask = ~LayerMask.GetMask("ghost", "Ignore Raycast", "character_trigger", "WaterVolume", "smoke", "blocker", "pathblocker", "viewblock", "skybox");
-        RaycastHit[] hits = Physics.RaycastAll(aim.position, aim.forward, 50f, mask, QueryTriggerInteraction.Ignore);
+        int mask = ~LayerMask.GetMask("ghost", "Ignore Raycast", "character_trigger", "WaterVolume", "smoke", "blocker", "pathblocker", "viewblock", "skybox", "effect");
+        RaycastHit[] hits = Physics.RaycastAll(aim.position, aim.forward, 50f, mask, QueryTriggerInteraction.Collide);
         Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         foreach (RaycastHit hit in hits)
         {
@@ -234,7 +235,8 @@ public partial class Player : Humanoid
         List<ItemDrop> near = new List<ItemDrop>();
         foreach (ItemDrop drop in ItemDrop.Instances)
         {
-            if (drop && drop.m_autoPickup && drop.gameObject.activeInHierarchy
+            // A drop already picked up (its ZDO gone) waits only for the end of the frame to be destroyed.
+            if (drop && drop.m_autoPickup && drop.gameObject.activeInHierarchy && drop.GetComponent<ZNetView>().IsValid()
                 && (drop.transform.position - center).sqrMagnitude <= m_autoPickupRange * m_autoPickupRange)
             {
                 near.Add(drop);
