@@ -51,20 +51,23 @@ public class ChestPortalTests
         Assert.Contains("  inventory: Wood x50, Wood x10, Stone x20\n", output);
     }
 
-    // Job 4 as far as it goes without kitchen links: on a powered link the portal only takes what
-    // they ask for, so with none it takes nothing, and its window shows that line for the mode.
+    // A conveyor link #5 (mill #6, cookbook #7) running into a kitchen link #2 whose station #3 cooks over a fire #4;
+    // a portal #8 on the link's side, its partner #10 on a chest #9 of wood and stone. The kitchen link asks for
+    // wood for its fire: the portal puts just that onto the belt, once now and again once the fire has eaten.
     [Fact]
-    public void LinkPortal_TakesNothingWithoutKitchenLinksAsking_AndItsWindowSaysSo()
+    public void LinkPortal_PutsOnlyTheFuelTheKitchenLinkAsksFor_OntoTheBelt()
     {
-        string output = Start.Run("build piece_conveyorlink 4 0 3\nbuild piece_conveyorchestportal 3.5 0.7 3\nbuild piece_powermill 4 0 5.5\n"
-            + "build piece_chest_wood 0 0 3\nbuild piece_conveyorchestportal 0 0.4 2.65\nput 0.5 0.7 3 Wood 20\nwait 2.5\n"
-            + "look #3\nuse #3\nwait 0.1\nui\nshow #5\nquit\n");
+        string output = Start.Run("goto -2 0 6\nbuild piece_conveyorkitchenlink 0 0 0\nbuild piece_cookingstation -2 0 2\nbuild fire_pit -2 0 2.2\n"
+            + "goto 0 0 -7\nbuild piece_conveyorlink 0 0 -2\nbuild piece_powermill 0 0 -3.5\nbuild piece_conveyorcookbook 1.5 0 -3.5\n"
+            + "goto -4 0 -2\nbuild piece_conveyorchestportal -0.5 0.7 -2\nbuild piece_chest_wood -4 0 -6\nbuild piece_conveyorchestportal -4 0.4 -6.35\n"
+            + "put -3.5 0.7 -6 Wood 20\nput -3.5 0.7 -6 Stone 10\ngoto -2 0 5\ngive RawMeat 1\nuse #3\ngoto 3 0 -2\nlook #5\n"
+            + "wait 2\nscreen Wood\nshow #9\nwait 6\nshow #9\nshow #4\ngoto -4 0 -2\nlook #8\nquit\n");
 
+        Assert.Matches(new Regex(@"> screen Wood\nWood x\d: (.* )?\(0, 0\.64, -[12]\.\d+\)\n"), output);
+        Assert.Contains("  inventory: Wood x10, Stone x10\n", output);
+        Assert.Contains("  inventory: Wood x1, Stone x10\n", output);
+        Assert.Matches(new Regex(@"> show #4\n.*\n  fuel = 9\.9"), output);
         Assert.Contains("Takes only the fuel kitchen links down the belt ask for (with a cookbook)\nOn: Conveyor link\nReaches: 1 portal", output);
-        Assert.Contains("4 text \"Takes only the fuel kitchen links down the belt ask for, with a cookbook. Gives nothing.\"", output);
-        Assert.Contains("10 slider 80 (5 to 80)", output);
-        Assert.Contains("  inventory: Wood x20\n", output);
-        Assert.DoesNotContain("error:", output);
     }
 
     [Fact]
