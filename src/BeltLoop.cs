@@ -171,7 +171,7 @@ internal sealed class BeltLoop
         _clock = clock;
         // A gate is set only once per step, before any run moves, so every item in the step sees
         // the same gate state; a gate on a path with no run is left off.
-        foreach (Wait wait in Waits) wait.On = wait.Path.Run != null && FrontRides(wait);
+        foreach (Wait wait in Waits) wait.On = wait.Path.Run != null && !FrontRides(wait);
         foreach (Run run in All)
         {
             // An open run's end is looked at again once its check time has come.

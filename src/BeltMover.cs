@@ -301,7 +301,8 @@ public class BeltMover : MonoBehaviour
             // slides along it; two passes handle a second wall.
             if (head > 0f) step += head * step.magnitude * across;
         }
-        return step;
+        // A step still blocked after both passes, in a corner, is no step.
+        return Blocked(body, step, out _) ? Vector3.zero : step;
     }
 
     /// <summary>

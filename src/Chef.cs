@@ -14,8 +14,8 @@ namespace ConveyorBelts
         public static void Read(Slot was, Slot now, bool fermenter, List<Cue> into)
         {
             // An empty string is the empty slot; the Slot constructor turns a null item into it,
-            // so this test never sees null.
-            bool had = was.Item != "";
+            // and a default Slot, as a resized array holds, has null, which is empty too.
+            bool had = !string.IsNullOrEmpty(was.Item);
             bool has = now.Item != "";
             // The same item stays only while its start time holds and its status never falls back
             // to zero once set, so a finished item swapped for a fresh one with the same start

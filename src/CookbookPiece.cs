@@ -123,9 +123,9 @@ namespace ConveyorBelts
                 var left = side < 0;
                 var hinge = new GameObject(left ? "left" : "right").transform;
                 hinge.SetParent(book, false);
-                // Each page half tilts 7 degrees away from the spine, the left one way and the
+                // Each page half tilts 7 degrees up from the spine, the left one way and the
                 // right the other, so the book lies open in a shallow V.
-                hinge.localRotation = Quaternion.Euler(0, 0, -side * 7f);
+                hinge.localRotation = Quaternion.Euler(0, 0, side * 7f);
 
                 PieceBuilder.Box(hinge, "cover", cube, new[] { cover }, new Vector3(side * (BookW / 2 + 0.003f), 0.005f, 0),
                     new Vector3(BookW + 0.012f, Cover, BookD + 0.016f));

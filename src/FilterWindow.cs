@@ -26,6 +26,7 @@ public class FilterWindow : SettingsWindow
     /// runs both directions through one piece of code and a sentence needs a direction.
     private string Ways(System.Collections.Generic.List<string> list)
     {
+        if (!Filter) return "";
         // Any side that is not negative, zero included, reads as right.
         string turn = Filter.Side < 0 ? "left" : "right";
         string whatTurns, whatGoes;

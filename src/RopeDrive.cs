@@ -143,7 +143,7 @@ namespace ConveyorBelts
             {
                 if (!p.NView.IsOwner()) continue;
 
-                var list = saved[p.Id];
+                var list = new List<KeyValuePair<ZDOID, Vector3>>(saved[p.Id]);
                 bool changed = false;
                 // Walks from the end so that RemoveAt leaves the entries not yet visited in place.
                 for (int i = list.Count - 1; i >= 0; i--)
@@ -203,6 +203,7 @@ namespace ConveyorBelts
                         }
                         if (Time.time - since <= OneSidedGrace) return false;
 
+                        p.OneSidedSince.Remove(e.Key);
                         Logger.LogInfo($"Rope-drive post {p.Id}: partner {e.Key} saved it not for {OneSidedGrace:0} s " +
                             $"(it saves {string.Join(", ", saved[partner.Id].ConvertAll(x => x.Key.ToString()))}), rope dropped");
                         return true;

@@ -61,6 +61,7 @@ internal static class StandIns
     });
     // The body now belongs to the fall list, so giving the item back does not pool it twice.
     item.StandIn = null;
+    Shown.Remove(item);
   }
 
   private static void Show(RidingItem item, float ahead)
@@ -120,6 +121,7 @@ internal static class StandIns
     if (!item.StandIn) return;
     Back(item.StandIn, item.Kind.Name);
     item.StandIn = null;
+    Shown.Remove(item);
   }
 
   /// A body put away, to be kept for the next one of its kind.
@@ -135,7 +137,7 @@ internal static class StandIns
   /// Gives back every stand-in showing. Does not reset the pools.
   public static void GiveAll()
   {
-    foreach (var item in Shown) Give(item);
+    foreach (var item in Shown.ToArray()) Give(item);
     Shown.Clear();
     // Shows the root again in case it was hidden.
     Show(true);

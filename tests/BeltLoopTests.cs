@@ -105,7 +105,7 @@ public class BeltLoopTests
     }
 
     [Fact]
-    public void Gate_AClosedGateStopsItemsShortOfIt_AnItemStandingAtItOpensIt()
+    public void Gate_AnItemStandingAtItClosesIt_ItemsBehindStopShortOfIt_ItIsOpenWhileTheItemsAheadRide()
     {
         foreach (bool standing in new[] { false, true })
         {
@@ -116,8 +116,8 @@ public class BeltLoopTests
             BeltLoop loop = Loop(game, path);
             loop.Waits.Add(new Wait { Path = path, Place = 3f, Half = 0.2f });
             Run(loop, 3f);
-            // Closed: half widths and the gap short of the gate; open: queued behind the standing item at the wall.
-            Assert.Equal(standing ? 3.25f - 0.3f - BeltLoop.Gap : 3f - 0.35f - BeltLoop.Gap - 0.001f, item.Place, 3);
+            // Closed: half widths and the gap short of the gate; open: on to the wall.
+            Assert.Equal(standing ? 3f - 0.35f - BeltLoop.Gap - 0.001f : 3.25f, item.Place, 3);
         }
     }
 

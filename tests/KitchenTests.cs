@@ -42,12 +42,15 @@ public class KitchenTests
         // The window's numbers: 6 adds a meal (7 boar meat, 8 fish); on the cards 13 is boar's +, 19 fish's −,
         // 12 boar's number, 15 fish's x, 5 clears.
         string output = Start.Run(Kitchen + "build piece_conveyorcookbook 1.5 0 -3.5\ngive RawMeat 1\ngive FishRaw 1\nuse #7\n"
-            + "click 6\nclick 7\nclick 14\nclick 8\nclick 13\nclick 13 shift\nclick 19\nwait 0.1\nshow #7\nscreen icon\n"
+            + "click 6\nclick 7\nclick 14\nclick 8\nclick 13\nclick 13 shift\nclick 19\nwait 0.1\nshow #7\nscreen icon\nscreen cover\nscreen spine\n"
             + "type 12 1\nclick 15\nwait 0.1\nshow #7\nspawn RawMeat 3 0 0.8 -2\nwait 6\nshow #3\nui\ngoto 2 0 0\nlook #2\n"
             + "click 5\nwait 0.1\nui\nquit\n");
 
         Assert.Contains("  conveyorbelts_cookbook = CookedMeat:21;FishCooked:9\n", output);
         Assert.Contains("icon x2:", output);
+        // The book lies open: both covers rise from the spine.
+        float spine = Assert.Single(BeltJobTests.At(output, "spine x1:"))[1];
+        Assert.All(BeltJobTests.At(output, "cover x2:"), cover => Assert.True(cover[1] > spine, output));
         Assert.Contains("  conveyorbelts_cookbook = CookedMeat:1\n", output);
         // One raw goes on for a stock of 1; the station holds it, so the card is full and the rest waits.
         Assert.Contains("  slot0 = RawMeat\n", output);

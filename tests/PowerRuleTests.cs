@@ -85,7 +85,7 @@ public class PowerRuleTests
     }
 
     [Fact]
-    public void Rope_OneSideDropped_CarriesNoPowerAtOnce_TheOtherHalfGoesAfterItsGrace()
+    public void Rope_OneSideDropped_CarriesNoPowerAtOnce_TheOtherHalfGoesAfterItsGrace_TiedAgainItHasANewGrace()
     {
         var a = Post(100);
         var b = Post(110);
@@ -107,5 +107,10 @@ public class PowerRuleTests
         Engine.Step(1f);
         RopeDrive.Tick();
         Assert.Empty(a.Saved());
+
+        // Tied again, and b has not saved it back yet: a's half has a new grace.
+        a.NView.InvokeRPC("RPC_RopeTie", b.Id, b.Top.position);
+        RopeDrive.Tick();
+        Assert.Single(a.Saved());
     }
 }
