@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ConveyorBelts.Tests;
 
-// Issue 4's jobs, each from a fresh start: items land on powered belts and ride them, are handed on at joins, stop,
+// Each from a fresh start: items land on powered belts and ride them, are handed on at joins, stop,
 // fall or go at open ends, stand on unpowered belts, are sorted and merged, step onto narrow belts, and the slats move.
 // A power mill at x + 1.5 beside a belt at x shares the belt's edge snap point, so it powers the belt's network.
 public class BeltJobTests

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ConveyorBelts.Tests;
 
-// Issue 6: creatures carried on belts, sorted by a filter, ground up; drop floors; the trash bin. Each drives a fresh
+// Creatures carried on belts, sorted by a filter, ground up; drop floors; the trash bin. Each drives a fresh
 // start through the console; a power mill shares snap points with the powered piece.
 public class CreatureTests
 {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ConveyorBelts.Tests;
 
-// Issue 11: the filter window, the game's families, personal families, the list part in the link's and portal's
+// The filter window, the game's families, personal families, the list part in the link's and portal's
 // windows, and closing; each drives a fresh start through the console.
 public class FilterWindowTests
 {

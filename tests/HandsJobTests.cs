@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ConveyorBelts.Tests;
 
-// Issue 5's jobs, each from a fresh start: riding items are hovered and taken, auto-picked up, dropped by
+// Each from a fresh start: riding items are hovered and taken, auto-picked up, dropped by
 // conveyor_drop or by removing their belt, and saved with the world. The belt at z 0 holds the item after a second.
 public class HandsJobTests
 {

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace ConveyorBelts.Tests;
 
-// Issue 7: links feeding smelters, filling and emptying chests, the link window, the trash box, an open chest,
+// Links feeding smelters, filling and emptying chests, the link window, the trash box, an open chest,
 // snapping, and smelter output onto a belt; each drives a fresh start through the console.
 public class LinkTests
 {
