@@ -133,7 +133,7 @@ namespace ConveyorBelts
         {
             // The rail stands just outside the slat edge. That is 0.8 + 0.06 = 0.86 (RailX) when
             // wide, and 0.36 when narrow.
-            return SlatsOf(width) / 2f + SignStroke;
+            return SlatsOf(width) / 2f + 0.06f;
         }
 
         // A board on two posts above the belt, and a frame for direction marks on it,
@@ -151,14 +151,14 @@ namespace ConveyorBelts
             // board centre to 5 cm inside its outer edge.
             Vector3 across = Vector3.Scale(size, Vector3.one - new Vector3(Mathf.Abs(outward.x), 0f, Mathf.Abs(outward.z))) / 2;
             Vector3 beyond = Vector3.Scale(size, outward) / 2 - outward * 0.05f;
-            const float SupportHeight = RollerRadius;
+            const float SupportHeight = 0.15f;
 
             // Two posts, one under each end of the board, drawn in from its ends.
-            float rise = Mathf.Min(0.45f, across.magnitude * Speed);
+            float inset = Mathf.Min(0.45f, across.magnitude * 0.6f);
 
             foreach (float s in new[] { -1f, 1f })
                 Box(root, "sign_post", p, new Vector3(center.x, 0.4f + SupportHeight / 2, center.z) + beyond +
-                    s * (across - across.normalized * rise),
+                    s * (across - across.normalized * inset),
                     new Vector3(0.05f, SupportHeight, 0.05f)).SetParent(belt, true);
 
             Transform marks = new GameObject("sign_arrow").transform;
@@ -229,14 +229,14 @@ namespace ConveyorBelts
             GameObject wheelObj = PieceBuilder.Find("piece_spinningwheel", "SpinningWheel_Destruction/SpinningWheel_Destruction.002_SpinningWheel_Broken.018");
             GameObject grinderObj = PieceBuilder.Find("piece_spinningwheel", "New/High/SpinningWheel");
             GameObject stoneObj = PieceBuilder.Find("windmill", "grindstone/high");
-            GameObject arrowObj = PieceBuilder.Find("piece_sharpstakes", "New/high/Stake");
+            GameObject stakeObj = PieceBuilder.Find("piece_sharpstakes", "New/high/Stake");
             MeshRenderer wallRenderer = FindRenderer("stone_wall_1x1", "Stone for the link");
             MeshRenderer woodRenderer = FindRenderer("darkwood_beam", "Dark wood for the direction marks");
 
             // The dark-wood renderer is not required here. Without it, a darkened copy of the wood
             // material is used instead.
             if (!(box && logs && wheelObj && grinderObj &&
-                stoneObj && arrowObj && wallRenderer))
+                stoneObj && stakeObj && wallRenderer))
             {
                 Jotunn.Logger.LogError("Belt not registered: a vanilla part is missing (see warnings above)");
                 return;
@@ -251,8 +251,8 @@ namespace ConveyorBelts
                 WheelMats = grinderObj.GetComponent<SkinnedMeshRenderer>().sharedMaterials,
                 StoneMesh = stoneObj.GetComponent<MeshFilter>().sharedMesh,
                 StoneMats = stoneObj.GetComponent<MeshRenderer>().sharedMaterials,
-                StakeMesh = arrowObj.GetComponent<MeshFilter>().sharedMesh,
-                StakeMats = arrowObj.GetComponent<MeshRenderer>().sharedMaterials,
+                StakeMesh = stakeObj.GetComponent<MeshFilter>().sharedMesh,
+                StakeMats = stakeObj.GetComponent<MeshRenderer>().sharedMaterials,
                 WallMesh = wallRenderer.GetComponent<MeshFilter>().sharedMesh,
                 WallMats = wallRenderer.sharedMaterials
             };
@@ -264,8 +264,8 @@ namespace ConveyorBelts
             parts.Mark = new Material(parts.Dark) { name = "ConveyorBelts_mark", color = Color.Lerp(Color.black, parts.Dark.color, 0.35f) };
 
             // The wall's stone relative to its prefab's root.
-            Matrix4x4 toMine = ((wallRenderer.transform.root.worldToLocalMatrix
-                * wallRenderer.transform.localToWorldMatrix));
+            Matrix4x4 toMine = wallRenderer.transform.root.worldToLocalMatrix
+                * wallRenderer.transform.localToWorldMatrix;
 
             parts.WallRot = toMine.rotation;
             parts.WallScale = toMine.lossyScale;
@@ -407,10 +407,10 @@ namespace ConveyorBelts
         {
             float half = size / 2, o = width / 2;
 
-            // The step is at most 1 m, and the extra MarkThickness lets float drift still reach
+            // The step is at most 1 m, and the extra 0.01 lets float drift still reach
             // the far end. Size 2 gives z = -1, 0, 1; size 0.5 gives -0.25, 0.25.
-            for (float z = -half; z <= half + MarkThickness; z += Mathf.Min(1f, size))
-                foreach (float side in new[] { 0f - o, o })
+            for (float z = -half; z <= half + 0.01f; z += Mathf.Min(1f, size))
+                foreach (float side in new[] { -o, o })
                     PieceBuilder.SnapPoint(root, new Vector3(side, -SnapDrop, z));
             // One on the centre of each end, so pieces line up down the middle of the belt.
             PieceBuilder.SnapPoint(root, new Vector3(0f, -SnapDrop, -half));
@@ -436,14 +436,14 @@ namespace ConveyorBelts
             belt.SetParent(root, false);
 
             // One rail per side, with posts along it.
-            float half2 = size / 2;
+            float halfLength = size / 2;
 
             foreach (float side in railSides)
             {
                 Box(belt, "rail", p, new Vector3(side * rail, 0.26f, 0f), new Vector3(0.08f, 0.28f, size + 0.1f));
-                for (float z = -half2 + 0.05f; z < half2 - 0.1f; z += 2f)
+                for (float z = -halfLength + 0.05f; z < halfLength - 0.1f; z += 2f)
                     Box(belt, "post", p, new Vector3(side * rail, 0.23f, z), new Vector3(0.12f, 0.46f, 0.12f));
-                Box(belt, "post", p, new Vector3(side * rail, 0.23f, half2 - 0.05f), new Vector3(0.12f, 0.46f, 0.12f));
+                Box(belt, "post", p, new Vector3(side * rail, 0.23f, halfLength - 0.05f), new Vector3(0.12f, 0.46f, 0.12f));
             }
 
             // The side boards close the gap between each rail and the piece's edge. On the drive
@@ -451,14 +451,14 @@ namespace ConveyorBelts
             float boardIn = rail + SlatThickness;
             // Belts shorter than 1 m get no drive wheel model. Their drive-side board is not set
             // back either.
-            bool box = size >= 1f;       // no drive wheel on a 0.5 m belt
+            bool wheeled = size >= 1f;       // no drive wheel on a 0.5 m belt
 
             foreach (float side in railSides)
             {
-                float from = -half2;
-                float to = half2;
+                float from = -halfLength;
+                float to = halfLength;
 
-                if (side == wheelSide && box)
+                if (side == wheelSide && wheeled)
                 {
                     // The board stops WheelNotch short of the exit roller to clear the wheel. On a
                     // 2 m belt moving forward it ends at 0.9 - 0.3 = 0.6.
@@ -519,7 +519,7 @@ namespace ConveyorBelts
                     float lift = 0.02f;
 
                     foreach (float s in new[] { -1f, 1f })
-                        Bar(chevron, "chevron_arm", p, p.Dark, new Vector3(0f, lift, dir * 0.07f), new Vector3(s * WheelNotch * Mathf.Min(1f, slats / 1.2f), lift, -dir * 0.07f), 0.05f);
+                        Bar(chevron, "chevron_arm", p, p.Dark, new Vector3(0f, lift, dir * 0.07f), new Vector3(s * 0.3f * Mathf.Min(1f, slats / 1.2f), lift, -dir * 0.07f), 0.05f);
 
                     chevrons[i] = chevron;
                 }
@@ -533,7 +533,7 @@ namespace ConveyorBelts
             // the other end.
             wheel.localPosition = new Vector3(wheelSide * (rail + 0.1f), RollerY, dir * run / 2);
 
-            if (box)
+            if (wheeled)
             {
                 float wheelScale = 0.3915427f;
                 Transform wheelRenderer = PieceBuilder.Mesh(wheel, "wheel", p.WheelMesh, p.WheelMats);
@@ -546,7 +546,7 @@ namespace ConveyorBelts
                 Transform axle = PieceBuilder.Mesh(wheel, "axle", p.LogMesh, new[] { p.LogMat });
 
                 axle.localRotation = Quaternion.Euler(0f, 90f, 0f);
-                axle.localPosition = new Vector3(-wheelSide * SignStroke, 0f, 0f);
+                axle.localPosition = new Vector3(-wheelSide * 0.06f, 0f, 0f);
                 axle.localScale = new Vector3(0.05f / 0.265f, 0.05f / 0.265f, 0.2f / 2.2f);
             }
 
@@ -584,7 +584,7 @@ namespace ConveyorBelts
             Transform sign = SignBoard(root, p, new Vector3(0f, 0f, RailOf(width) + 0.02f), new Vector3(width - 0.1f, 0f, 0.28f), Vector3.forward);
 
             Bar(sign, "arrow", p, p.Mark, new Vector3(-turn * (half - 0.28f), 0f, -0.1f), new Vector3(-turn * (half - 0.28f), 0f, 0.04f), SignStroke);
-            Arrow(sign, p, p.Mark, new Vector3(-turn * (half - 0.28f), 0f, 0.04f), new Vector3(turn * (half - RollerRadius), 0f, 0.04f), SignHead, SignStroke);
+            Arrow(sign, p, p.Mark, new Vector3(-turn * (half - 0.28f), 0f, 0.04f), new Vector3(turn * (half - 0.15f), 0f, 0.04f), SignHead, SignStroke);
         }
 
         // A straight belt with a swinging arm pivoted at its side rail, and a fork sign.
@@ -645,7 +645,7 @@ namespace ConveyorBelts
 
                 foreach (float z in new[] { -1f, 1f })
                     Box(belt, "corner_post", p, new Vector3(side * (half - 0.08f), 0.525f, z * 0.92f),
-                        new Vector3(SignHead, 1.05f, SignHead));
+                        new Vector3(0.16f, 1.05f, 0.16f));
             }
 
             Box(belt, "roof", p, new Vector3(0f, 1.125f, 0f), new Vector3(width, 1.2f - 1.05f, 2f));
@@ -736,12 +736,12 @@ namespace ConveyorBelts
 
             // This extra low box near the entry end covers the floor under the belt's low end.
             PieceBuilder.Solid(root, "collider_foot", collider.gameObject.layer,
-                new Vector3(0f, 0.11f, -0.85f), new Vector3(2f, 0.22f, WheelNotch));
+                new Vector3(0f, 0.11f, -0.85f), new Vector3(2f, 0.22f, 0.3f));
 
             if (pillars)
                 foreach (float s in new[] { -1f, 1f })
-                    Box(root, "leg", p, new Vector3(s * RailX, (rise + WheelNotch) / 2, 0.9f),
-                        new Vector3(0.12f, rise + WheelNotch, 0.12f)).SetParent(belt, true);
+                    Box(root, "leg", p, new Vector3(s * RailX, (rise + 0.3f) / 2, 0.9f),
+                        new Vector3(0.12f, rise + 0.3f, 0.12f)).SetParent(belt, true);
 
             // Entry points at its anchor, exit points a rise up.
             foreach (float side in new[] { -1f, 0f, 1f })
@@ -758,10 +758,10 @@ namespace ConveyorBelts
             Transform belt = BuildBelt(root, p, 2f, System.Array.Empty<float>(), 1f, 1, true);
 
             // The drive wheel goes outside the frame.
-            Transform outer = belt.Find("drive_wheel");
+            Transform wheel = belt.Find("drive_wheel");
 
             // The drive wheel sits outside the frame beams at x = 1.08.
-            outer.localPosition = new Vector3(1.08f, outer.localPosition.y, outer.localPosition.z);
+            wheel.localPosition = new Vector3(1.08f, wheel.localPosition.y, wheel.localPosition.z);
 
             // On each side: a beam on stone corner posts, bearings for the drums, and two direction marks.
             foreach (float side in new[] { -1f, 1f })
@@ -797,7 +797,7 @@ namespace ConveyorBelts
                 drums[i] = BuildGrinderDrum(belt, p, DrumZ[i]);
 
             // A grating at the exit end: bars along the travel, then two across.
-            foreach (float x in new[] { -0.785f, -0.44f, -0.12f, 0.12f, TopY, 0.785f })
+            foreach (float x in new[] { -0.785f, -0.44f, -0.12f, 0.12f, 0.44f, 0.785f })
                 Box(belt, "grate", p, new Vector3(x, 0.455f, 0.84f), new Vector3(0.03f, 0.03f, 0.32f));
             foreach (float z in new[] { 0.91f, 0.985f })
                 Box(belt, "grate", p, new Vector3(0f, 0.485f, z), new Vector3(1.6f, 0.03f, 0.03f));
@@ -832,7 +832,7 @@ namespace ConveyorBelts
             {
                 // Exact float equality works because the values come straight from the sizes
                 // array.
-                bool outer = size == 0.32f;
+                bool wide = size == 0.32f;
                 Transform wheel = new GameObject("ring").transform;
 
                 wheel.SetParent(drum, false);
@@ -848,14 +848,14 @@ namespace ConveyorBelts
                 // The stone mesh's centre sits off its own axis, so it is moved back onto the axle.
                 stone.localPosition = stone.localRotation * new Vector3(0f, -1.375f * height, 0f);
 
-                float h = outer ? 0.16f : 0.10f;
-                float w = outer ? 0.12f : 0.08f;
+                float h = wide ? 0.16f : 0.10f;
+                float w = wide ? 0.12f : 0.08f;
 
                 for (int s = 0; s < 5; s++)
                 {
                     // The narrow wheels' stakes are turned half a step, so they fall between the
                     // wide wheels' stakes.
-                    Vector3 radial = Radial((s + (outer ? 0f : 0.5f)) / 5);
+                    Vector3 radial = Radial((s + (wide ? 0f : 0.5f)) / 5);
                     Transform spike = PieceBuilder.Mesh(wheel, "spike", p.StakeMesh, p.StakeMats);
 
                     spike.localRotation = Quaternion.FromToRotation(Vector3.up, radial);
@@ -863,7 +863,7 @@ namespace ConveyorBelts
                     spike.localScale = new Vector3(w / 0.44f, h / 3.4f, w / 0.44f);
                 }
 
-                if (outer)
+                if (wide)
                 {
                     foreach (float zs in new[] { -1f, 1f })
                         for (int s = 0; s < 10; s++)

@@ -153,11 +153,11 @@ namespace ConveyorBelts
         // The worktop along the back wall, with a board, a knife, ingredients and a cauldron.
         private void Worktop(Transform look, Transform details)
         {
-            float x0 = RoomBack + WallOut;
+            float x0 = RoomBack + 0.05f;
             float x1 = RoomBack + 0.6f;
             // The worktop runs from near the side wall to z = 0.35, which keeps it clear of the
             // corner pole.
-            float z0 = -Half + WallOut, z1 = 0.35f;
+            float z0 = -Half + 0.05f, z1 = 0.35f;
             float y = 0.9f;
             Kitbash.Fit(look, "piece_table", new Vector3(x0, FloorTop, z0), new Vector3(x1, y, z1), 1);
             float cx = (x0 + x1) / 2f;
@@ -165,13 +165,11 @@ namespace ConveyorBelts
             // surface.
             Vector3 At(float u, float up) => new Vector3(cx, y + up, Mathf.Lerp(z0, z1, u));
             // the cutting board and knife
-            Kitbash.Fit(details, "wood_floor", At(Sill, 0) + new Vector3(-0.14f, 0, -0.20f), At(Sill, 0.035f) + new Vector3(0.14f, 0, 0.20f));
-            // Sill and WallOut are reused here as a scale and small offsets, not as their own
-            // meanings.
-            Kitbash.Item(details, "KnifeFlint", At(Sill, WallOut) + new Vector3(-0.05f, 0, WallOut), Sill, 0, 0);
+            Kitbash.Fit(details, "wood_floor", At(0.3f, 0) + new Vector3(-0.14f, 0, -0.20f), At(0.3f, 0.035f) + new Vector3(0.14f, 0, 0.20f));
+            Kitbash.Item(details, "KnifeFlint", At(0.3f, 0.05f) + new Vector3(-0.05f, 0, 0.05f), 0.3f, 0, 0);
             Kitbash.Item(details, "RawMeat", At(0.32f, 0.07f), 0.22f, -60, 0);
-            Kitbash.Item(details, "Onion", At(0.6f, 0.06f), TopThick, -90, 0);
-            Kitbash.Item(details, "Carrot", At(0.7f, WallOut), 0.2f, -30, 0);
+            Kitbash.Item(details, "Onion", At(0.6f, 0.06f), 0.12f, -90, 0);
+            Kitbash.Item(details, "Carrot", At(0.7f, 0.05f), 0.2f, -30, 0);
             Kitbash.Item(details, "Turnip", At(0.8f, 0.06f), 0.14f, -90, 0);
             Kitbash.Fit(details, "piece_cauldron", At(0.92f, 0) - new Vector3(0.14f, 0, 0.14f), At(0.92f, 0.22f) + new Vector3(0.14f, 0, 0.14f));
         }
@@ -179,7 +177,7 @@ namespace ConveyorBelts
         // Two shelf boards along the side wall, stocked with food, on two poles.
         private void Shelves(Transform look, Transform details)
         {
-            float shelfx0 = -BeltEdge - Sill;
+            float shelfx0 = -BeltEdge - 0.3f;
             float shelfx1 = RoomBack + 0.65f;
             float gz0 = -Half + Thick;
             float gz1 = gz0 + 0.32f;
@@ -188,16 +186,16 @@ namespace ConveyorBelts
                 new[] { "Honey", "MushroomYellow", "Tankard", "Mushroom", "Raspberry" },
                 new[] { "Turnip", "piece_cauldron", "Blueberries", "Onion", "Carrot" },
             };
-            // The upper board sits at 1.55, the lower at StationNear; the posts reach only to the
+            // The upper board sits at 1.55, the lower at 1.15; the posts reach only to the
             // upper board.
-            float[] planks = { 1.55f, StationNear };
+            float[] planks = { 1.55f, 1.15f };
             float gz = (gz0 + gz1) / 2f;
             Vector3 AtReaching(float u, float up) => new Vector3(Mathf.Lerp(shelfx0, shelfx1, u), up, gz);
             for (int r = 0; r < rows.Length; r++)
             {
                 float lvl = planks[r];
                 var rack = rows[r];
-                Kitbash.Fit(look, "wood_beam", new Vector3(shelfx1, lvl - WallOut, gz0), new Vector3(shelfx0, lvl, gz1));
+                Kitbash.Fit(look, "wood_beam", new Vector3(shelfx1, lvl - 0.05f, gz0), new Vector3(shelfx0, lvl, gz1));
                 for (int i = 0; i < rack.Length; i++)
                 {
                     float u = (i + 0.5f) / rack.Length;
@@ -205,9 +203,9 @@ namespace ConveyorBelts
                     // Names starting with "piece_" are fitted to a box; anything else is placed as
                     // an item, turned 37° more per slot.
                     if (rack[i].StartsWith("piece_"))
-                        Kitbash.Fit(details, rack[i], at - new Vector3(TopThick, 0, TopThick), at + new Vector3(TopThick, 0.2f, TopThick));
+                        Kitbash.Fit(details, rack[i], at - new Vector3(0.12f, 0, 0.12f), at + new Vector3(0.12f, 0.2f, 0.12f));
                     else
-                        Kitbash.Item(details, rack[i], at + Vector3.up * 0.09f, 0.18f, 37f * i - ChefBeltYaw, 0);
+                        Kitbash.Item(details, rack[i], at + Vector3.up * 0.09f, 0.18f, 37f * i - 90f, 0);
                 }
             }
             // the posts carrying both boards
@@ -225,12 +223,12 @@ namespace ConveyorBelts
             float z0 = -0.7f;
             float z1 = 0.7f;
             Kitbash.Fit(details, "darkwood_pole", new Vector3(x - 0.02f, y - 0.04f, z0), new Vector3(x + 0.02f, y, z1));
-            string[] nd = { "Thistle", "Dandelion", "Barley", "Flax", "Thistle" };
-            for (int i = 0; i < nd.Length; i++)
+            string[] herbs = { "Thistle", "Dandelion", "Barley", "Flax", "Thistle" };
+            for (int i = 0; i < herbs.Length; i++)
             {
-                Kitbash.Item(details, nd[i],
-                    new Vector3(x, y - 0.2f, Mathf.Lerp(z0, z1, (i + 0.5f) / nd.Length)),
-                    Sill, 25f * i - ChefBeltYaw, ChefBeltYaw);
+                Kitbash.Item(details, herbs[i],
+                    new Vector3(x, y - 0.2f, Mathf.Lerp(z0, z1, (i + 0.5f) / herbs.Length)),
+                    0.3f, 25f * i - 90f, 90f);
             }
         }
 
@@ -250,7 +248,7 @@ namespace ConveyorBelts
             Wall(new Vector3(-BeltEdge, TunnelTop, -Half), new Vector3(railOut, TunnelTop + TopThick, Half));
             Wall(new Vector3(RoomBack, 0, -Half), new Vector3(-BeltEdge, h, -Half + Thick));
             Wall(new Vector3(RoomBack, 0, -Half), new Vector3(RoomBack + Thick, h, Half));
-            Wall(new Vector3(RoomBack, h, -Half), new Vector3(-BeltEdge, 2.0f, Half));
+            Wall(new Vector3(RoomBack, h, -Half), new Vector3(-BeltEdge, Top, Half));
             // floor (top face at 0.1)
             Vector3 lo = new Vector3(RoomBack, 0, -Half), hi = new Vector3(-BeltEdge, FloorTop, Half);
             PieceBuilder.Solid(root, "collider_galley_floor", layer, (lo + hi) / 2f, hi - lo);
