@@ -111,7 +111,7 @@ namespace ConveyorBelts
         // The model the chef is made from, found once and kept.
         static GameObject _source;
 
-        UnityEngine.Animator _anim;
+        Animator _anim;
         KitchenLink _link;
         FoodStation _station;
         Step[] _move;
@@ -232,7 +232,7 @@ namespace ConveyorBelts
         /// <summary>
         /// Hashed once, since it is set on every walk, home and stop.
         /// </summary>
-        static readonly int ForwardSpeed = UnityEngine.Animator.StringToHash("forward_speed");
+        static readonly int ForwardSpeed = Animator.StringToHash("forward_speed");
 
         /// One part of a move. A trigger is what plays a built in clip; the rest
         /// are the chef's own, since no clip draws any of it.
@@ -553,7 +553,7 @@ namespace ConveyorBelts
             {
                 // Facing the belt is a quarter turn from the chef's own forward; Yaw turns on from
                 // there.
-                Quaternion goal = Quaternion.Euler(0f, (step.ToBelt ? 90f : 0f) + step.Yaw, 0f);
+                Quaternion goal = Quaternion.Euler(0f, (step.ToBelt ? Galley.ChefBeltYaw : Galley.ChefWorkYaw) + step.Yaw, 0f);
                 transform.localRotation = Quaternion.RotateTowards(transform.localRotation, goal, step.Speed * Time.deltaTime);
                 // Snaps to the goal within half a degree so RotateTowards does not leave the step
                 // hanging on a tiny remainder.
@@ -680,7 +680,7 @@ namespace ConveyorBelts
             public GameObject Root;
             public float Length;
 
-            public static Tool Make(UnityEngine.Transform chef, string item, float length)
+            public static Tool Make(Transform chef, string item, float length)
             {
                 GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(item) : null;
                 MeshFilter found = prefab ? prefab.GetComponentsInChildren<MeshFilter>(true).FirstOrDefault(m => m.sharedMesh && m.GetComponent<MeshRenderer>()) : null;
@@ -696,27 +696,27 @@ namespace ConveyorBelts
                 mesh.AddComponent<MeshFilter>().sharedMesh = found.sharedMesh;
                 mesh.AddComponent<MeshRenderer>().sharedMaterials = found.GetComponent<MeshRenderer>().sharedMaterials;
                 Bounds box = found.sharedMesh.bounds;
-                Vector3 size = found.transform.lossyScale;
-                Vector3 shown = Vector3.Scale(box.size, size);
+                Vector3 scale = found.transform.lossyScale;
+                Vector3 shown = Vector3.Scale(box.size, scale);
                 if (length > 0f)
                 {
                     // Scales all axes evenly so the longest side shows the given length, e.g. a
                     // 1.8 long club becomes 0.9 with everything halved; a length of zero keeps the
                     // item's own size.
-                    size *= length / UnityEngine.Mathf.Max(new[] { shown.x, shown.y, shown.z });
-                    shown = Vector3.Scale(box.size, size);
+                    scale *= length / Mathf.Max(new[] { shown.x, shown.y, shown.z });
+                    shown = Vector3.Scale(box.size, scale);
                 }
                 // Carried along its own length, whichever of the three it is, so the
                 // mesh becomes a pole wherever it points.
                 Vector3 along = shown.x >= shown.y && shown.x >= shown.z ? Vector3.right : (shown.y >= shown.z ? Vector3.up : Vector3.forward);
                 mesh.transform.localRotation = Quaternion.FromToRotation(along, Vector3.forward);
-                mesh.transform.localScale = size;
+                mesh.transform.localScale = scale;
                 // Centres the mesh on the root, so the root's position is the middle of the tool.
-                mesh.transform.localPosition = -(mesh.transform.localRotation * Vector3.Scale(box.center, size));
+                mesh.transform.localPosition = -(mesh.transform.localRotation * Vector3.Scale(box.center, scale));
                 root.SetActive(false);
                 // Length is the longest shown side, used to hold the tool 30 percent of its length
                 // out from the hand.
-                return new Tool { Root = root, Length = UnityEngine.Mathf.Max(new[] { shown.x, shown.y, shown.z }) };
+                return new Tool { Root = root, Length = Mathf.Max(new[] { shown.x, shown.y, shown.z }) };
             }
         }
     }

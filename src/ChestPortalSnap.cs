@@ -132,7 +132,7 @@ namespace ConveyorBelts
         static void SnapGhost(Player __instance, GameObject ___m_placementGhost, ref Player.PlacementStatus ___m_placementStatus)
         {
             GameObject ghost = ___m_placementGhost;
-            if (!ghost || !ghost.activeSelf || ghost.name != "piece_conveyorchestportal")
+            if (!ghost || !ghost.activeSelf || ghost.name != Prefabs.ChestPortal)
             {
                 return;
             }

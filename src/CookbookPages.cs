@@ -22,7 +22,7 @@ namespace ConveyorBelts
             if (!_nview || !_nview.IsValid() || Icons == null) return;
             // The list is read straight from the shared object, so every client redraws when the
             // text changes, whoever edited it.
-            var text = _nview.GetZDO().GetString("conveyorbelts_cookbook", "");
+            var text = _nview.GetZDO().GetString(Cookbook.ListKey, "");
             // Redraw only when the text changes; a null entry then also redraws once, since _shown
             // starts null.
             if (text == _shown) return;

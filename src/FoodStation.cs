@@ -346,8 +346,8 @@ internal abstract class FoodStation
         public override void Mark(bool on)
         {
             // Writes only when the flag changes, so an unchanged flag never touches the ZDO.
-            if (Zdo.GetBool("conveyorbelts_kitchen", false) != on)
-                Zdo.Set("conveyorbelts_kitchen", on);
+            if (Zdo.GetBool(KitchenLink.StationKey, false) != on)
+                Zdo.Set(KitchenLink.StationKey, on);
         }
 
         public override int Watched => _station.m_slots.Length;

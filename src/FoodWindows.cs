@@ -59,7 +59,7 @@ namespace ConveyorBelts
             y += 44f;
             Label(root, "Id", 16, x, y, 80f, 32f, label);
             var id = TextBox(root, x + 80f, y, 300f, 32f, "(none)", s => Portal.SetId(s));
-            id.characterLimit = 20;
+            id.characterLimit = ChestPortal.MaxIdLength;
             Label(root, "Portals with the same id share items. Empty is an id too.", 13, x + 400f, y, w - 400f, 32f, Color.gray);
             // Skipped while the box has focus, so the refresh does not overwrite what the player
             // is typing.
@@ -71,7 +71,7 @@ namespace ConveyorBelts
             y += 30f;
             // The slider runs from 5 up to the configured maximum range; the value is cut to a
             // whole number of metres before it is set.
-            var range = Slider(root, x, y, w, 24f, 5, ChestPortal.MaxRange.Value);
+            var range = Slider(root, x, y, w, 24f, ChestPortal.MinRange, ChestPortal.MaxRange.Value);
             range.onValueChanged.AddListener(v => Portal.SetRange((int)v));
             OnRefresh(() =>
             {
@@ -411,7 +411,7 @@ namespace ConveyorBelts
             Meal step = Meals.Find(item);
             // The depth cap of 8 stops the search on plans that loop or run very deep, and reports
             // the step as not made.
-            if (step == null || depth > 8)
+            if (step == null || depth > MealPlan.MaxDepth)
             {
                 return (true, "no kitchen link here makes it");
             }
@@ -442,8 +442,8 @@ namespace ConveyorBelts
                 // line names the deepest missing step.
                 if (Holds(input) <= _plan.Own(input))
                 {
-                    var (needsK, why) = Why(input, kitchens, depth + 1);
-                    if (needsK)
+                    var (needs, why) = Why(input, kitchens, depth + 1);
+                    if (needs)
                     {
                         return (true, why);
                     }
@@ -466,13 +466,13 @@ namespace ConveyorBelts
 
         // ---- editing, from anyone standing at it ----
 
-        public void Add(string meal) => Send("add", meal, 0);
+        public void Add(string meal) => Send(CookbookList.AddOp, meal, 0);
 
-        public void Remove(string meal) => Send("remove", meal, 0);
+        public void Remove(string meal) => Send(CookbookList.RemoveOp, meal, 0);
 
-        public void SetStock(string meal, int stock) => Send("stock", meal, stock);
+        public void SetStock(string meal, int stock) => Send(CookbookList.StockOp, meal, stock);
 
-        public void Clear() => Send("clear", "", 0);
+        public void Clear() => Send(CookbookList.ClearOp, "", 0);
 
         private void Send(string op, string meal, int stock)
         {
@@ -491,7 +491,7 @@ namespace ConveyorBelts
                 return;
             }
             // No meal that does not cook, whatever sent it.
-            if (op == "add" && Meals.Find(meal) == null)
+            if (op == CookbookList.AddOp && Meals.Find(meal) == null)
             {
                 return;
             }
@@ -521,7 +521,7 @@ namespace ConveyorBelts
                 return "Meals: none on the list yet";
             }
             int full = cards.Count(c => Holds(c.Meal) >= c.Stock);
-            return $"Meals: {cards.Count} of {8} on the list, {full} full";
+            return $"Meals: {cards.Count} of {CookbookList.MaxCards} on the list, {full} full";
         }
 
         // ---- the window ----

@@ -122,7 +122,7 @@ namespace ConveyorBelts
             pkg.Write(item.Rotation);
             pkg.Write(item.From);
             // The byte tells Load on the other side which item format follows.
-            pkg.Write((byte)109);
+            pkg.Write(Snapshot.ItemFormat);
             item.Item.Save(pkg);
             Runs.Remove(item);
             Sync.SendOff(belt, id);
@@ -153,7 +153,7 @@ namespace ConveyorBelts
             data.m_dropPrefab = prefab;
             data.m_shared = original.m_itemData.m_shared;
             ItemDrop dropped = ItemDrop.DropItem(data, 0, point, rot);
-            if (!from.IsNone()) dropped.GetComponent<ZNetView>().GetZDO().Set("conveyorbelts_linkfrom", from);
+            if (!from.IsNone()) dropped.GetComponent<ZNetView>().GetZDO().Set(Link.FromKey, from);
             Riding.WentOff?.Invoke(id, dropped);
             Player player = Player.m_localPlayer;
             // An auto pickup passes false, which skips the manual pickup effect.

@@ -168,7 +168,7 @@ namespace ConveyorBelts
         {
             var package = new ZPackage();
             package.Write(Version);
-            package.Write((byte)109);
+            package.Write(Snapshot.ItemFormat);
             // The list order Raw, Fuel, Out must match Read exactly.
             foreach (var list in new[] { Raw, Fuel, Out })
             {

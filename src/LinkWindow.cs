@@ -113,7 +113,7 @@ namespace ConveyorBelts
             {
                 Link.LinkMode mode = Modes[i].Mode;
                 modeButtons[i] = Button(root, Modes[i].Title, x + i * 150, y, 140f, 34f);
-                modeButtons[i].onClick.AddListener(() => Link.SetSetting("conveyorbelts_link_mode", (int)mode));
+                modeButtons[i].onClick.AddListener(() => Link.SetSetting(Link.ModeKey, (int)mode));
             }
             y += 40f;
             Text hint = Label(root, "", 14, x, y, width, 44f, Color.white);
@@ -137,7 +137,7 @@ namespace ConveyorBelts
                 int size = (int)v;
                 // The slider runs 1 to 50 and its top stop stores 0, which the link reads as a
                 // full stack; for example 50 stores 0 and 12 stores 12.
-                Link.SetSetting("conveyorbelts_link_push", size >= 50 ? 0 : size);
+                Link.SetSetting(Link.PushKey, size >= 50 ? 0 : size);
             });
             OnRefresh(() =>
             {
@@ -152,11 +152,11 @@ namespace ConveyorBelts
             y += 38f;
             Label(root, "In: fill limit, in each chest and machine", 16, x, y, 500f, 26f, orange);
             y += 30f;
-            InputField field = NumberBox(root, x, y, 140f, 32f, "no limit", n => Link.SetSetting("conveyorbelts_link_fill", n));
+            InputField field = NumberBox(root, x, y, 140f, 32f, "no limit", n => Link.SetSetting(Link.FillKey, n));
             Button perKind = Button(root, "Each kind", x + 160f, y, 150f, 32f);
             Button together = Button(root, "All together", x + 320f, y, 150f, 32f);
-            perKind.onClick.AddListener(() => Link.SetSetting("conveyorbelts_link_fillall", 0));
-            together.onClick.AddListener(() => Link.SetSetting("conveyorbelts_link_fillall", 1));
+            perKind.onClick.AddListener(() => Link.SetSetting(Link.FillAllKey, 0));
+            together.onClick.AddListener(() => Link.SetSetting(Link.FillAllKey, 1));
             OnRefresh(() =>
             {
                 Show(field, Link.FillLimit);
@@ -187,7 +187,7 @@ namespace ConveyorBelts
             {
                 Link.LinkMode way = Ways[i].Mode;
                 buttons[i] = Button(root, Ways[i].Title, x + 124f + i * 92, y, 86f, 32f);
-                buttons[i].onClick.AddListener(() => Link.SetSetting("conveyorbelts_link_filterway", (int)way));
+                buttons[i].onClick.AddListener(() => Link.SetSetting(Link.FilterWayKey, (int)way));
             }
             // The hint starts just right of the last way button: 124 for the label, 92 per button,
             // plus an 8 gap.

@@ -13,7 +13,7 @@ namespace ConveyorBelts
         /// <summary>
         ///  How deep an order goes at most.
         /// </summary>
-        private const int MaxDepth = 8;
+        internal const int MaxDepth = 8;
 
         private readonly Func<string, Meal> _stepOf;
         private readonly Dictionary<string, int> _depth = new Dictionary<string, int>();

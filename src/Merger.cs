@@ -85,7 +85,7 @@ namespace ConveyorBelts
                 }
             };
 
-            var piece = PieceBuilder.New("piece_conveyormerger", "Merger",
+            var piece = PieceBuilder.New("piece_conveyormerger", Merger.Label,
                 "A small arch for a belt. An item that rides under it waits there while items of its " +
                 "kind behind it catch up and stack into it. Items merge only at a merger.");
 

@@ -19,7 +19,7 @@ internal static class Snapshot
   /// <summary>
   /// Saved so items are read back in the same format they were written in.
   /// </summary>
-  private const byte ItemFormat = 109;
+  internal const byte ItemFormat = 109;
 
   internal static byte[] Write(long stamp,
     List<Runs.Record> records)
@@ -61,7 +61,7 @@ internal static class Snapshot
     var pkg = new ZPackage(data);
     if (pkg.ReadInt() != Version) return false;
     stamp = pkg.ReadLong();
-    var item = (global::Version.Item)pkg.ReadByte();
+    var format = (global::Version.Item)pkg.ReadByte();
 
     int count = pkg.ReadInt();
     for (int i = 0; i < count; i++)
@@ -78,7 +78,7 @@ internal static class Snapshot
       record.Data = new ItemDrop.ItemData();
       // Item data must be read in exactly the order it was written, since ids, places and flags
       // are interleaved with it.
-      record.Prefab = ItemDrop.ItemData.Load(pkg, record.Data, item);
+      record.Prefab = ItemDrop.ItemData.Load(pkg, record.Data, format);
       records.Add(record);
     }
     return true;

@@ -70,7 +70,7 @@ namespace ConveyorBelts
             pkg.Write(position);
             pkg.Write(turn);
             pkg.Write(Runs.Now);                // the schedule's clock
-            pkg.Write((byte)109);               // the item data's format, for loading it on the far side
+            pkg.Write(Snapshot.ItemFormat);     // the item data's format, for loading it on the far side
             // Written last so the far side reads every fixed field before the item data.
             item.Item.Save(pkg);
             Send(piece, pkg);
@@ -148,9 +148,9 @@ namespace ConveyorBelts
             Quaternion turn = pkg.ReadQuaternion();
             long clock = pkg.ReadLong();
             // The format byte written by SendOn says how to load the item data that follows.
-            Version.Item through = (Version.Item)pkg.ReadByte();
+            Version.Item format = (Version.Item)pkg.ReadByte();
             ItemDrop.ItemData data = new ItemDrop.ItemData();
-            int hash = ItemDrop.ItemData.Load(pkg, data, through);
+            int hash = ItemDrop.ItemData.Load(pkg, data, format);
 
             GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(hash) : null;
             if (!prefab || !prefab.TryGetComponent(out ItemDrop dropped))
@@ -169,9 +169,9 @@ namespace ConveyorBelts
 
             GameObject real = source.IsNone() || !ZNetScene.instance ? null :
                 ZNetScene.instance.FindInstance(source);
-            ItemDrop from_ = real ? real.GetComponent<ItemDrop>() : null;
+            ItemDrop sourceDrop = real ? real.GetComponent<ItemDrop>() : null;
             if (real) real.SetActive(false);    // hides the drop this copy was made from
-            Riding.CameOn?.Invoke(from_, id);
+            Riding.CameOn?.Invoke(sourceDrop, id);
         }
 
         /// Copies in the record of every piece whose ZDO another client changed.
