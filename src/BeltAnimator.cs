@@ -84,11 +84,11 @@ public class BeltAnimator : MonoBehaviour
     {
         if (!_on || !_power || !_power.Powered) return;
         // Without a BeltMover the belt runs at 0.6 per second.
-        float v = Direction * (_mover ? _mover.Speed : 0.6f) * dt;
+        float v = Direction * (_mover ? _mover.Speed : BeltPiece.Speed) * dt;
         // The slats wrap at the loop length; the spin wraps at one turn of a 0.17 radius roller,
         // about 1.068.
         _travel = Mathf.Repeat(_travel + v, LoopLength);
-        _spin = Mathf.Repeat(_spin + v, 2f * Mathf.PI * 0.17f);
+        _spin = Mathf.Repeat(_spin + v, 2f * Mathf.PI * BeltPiece.PathRadius);
     }
 
     // Every powered belt a camera sees is laid out, and moved on when advance is set.
@@ -169,15 +169,15 @@ public class BeltAnimator : MonoBehaviour
     {
         // Spin is run length on the roller rim, so dividing by the radius 0.17 gives the turn in
         // radians.
-        Quaternion pose = Quaternion.Euler(spin / 0.17f * Mathf.Rad2Deg, 0, 0);
+        Quaternion pose = Quaternion.Euler(spin / BeltPiece.PathRadius * Mathf.Rad2Deg, 0, 0);
         foreach (Transform roller in Rollers) roller.localRotation = pose;
         Wheel.localRotation = pose;
     }
 
     private void Place(Transform slat, float s)
     {
-        slat.localPosition = Pose(s, out float yaw);
-        slat.localRotation = Quaternion.Euler(yaw * Mathf.Rad2Deg, 0, 0);
+        slat.localPosition = Pose(s, out float angle);
+        slat.localRotation = Quaternion.Euler(angle * Mathf.Rad2Deg, 0, 0);
     }
 
     // The point at run length s along the loop: a straight, a half circle of radius
@@ -186,7 +186,7 @@ public class BeltAnimator : MonoBehaviour
     {
         // The loop is Span, then a half circle, Span back and a half circle, 2 Span plus 2π times
         // 0.17 in all, centred 0.25 up.
-        float half = Span / 2f, radius = 0.17f, zero = 0.25f;
+        float half = Span / 2f, radius = BeltPiece.PathRadius, centre = BeltPiece.RollerY;
         float arc = Mathf.PI * radius;
         float y;
         if (s < Span)
@@ -211,7 +211,7 @@ public class BeltAnimator : MonoBehaviour
             angle = Mathf.PI + s / radius;
             y = -half;
         }
-        return new Vector3(0, zero + radius * Mathf.Cos(angle), y + radius * Mathf.Sin(angle));
+        return new Vector3(0, centre + radius * Mathf.Cos(angle), y + radius * Mathf.Sin(angle));
     }
 }
 

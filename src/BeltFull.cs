@@ -316,7 +316,7 @@ internal static class BeltFull
         if (!point) return false;
 
         int hits = Physics.RaycastNonAlloc(point.position, Vector3.down, Below,
-            BeltFull.BeltBelow, _groundMask, QueryTriggerInteraction.Ignore);
+            BeltBelow, _groundMask, QueryTriggerInteraction.Ignore);
         // The nearest hit that isn't the smelter itself; the hits come in no set order.
         float bestLen = float.MaxValue;
         Collider ground = null;

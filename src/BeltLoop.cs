@@ -201,11 +201,11 @@ internal sealed class BeltLoop
         // item is limited by the item ahead after that one has already moved.
         for (int index = paths - 1; index >= 0; index--)
         {
-            Path runs = run.Paths[index];
-            List<RidingItem> items = runs.Items;
+            Path path = run.Paths[index];
+            List<RidingItem> items = path.Items;
             if (items.Count == 0) continue;
             float at = run.Offsets[index];
-            float speed = runs.Belt.Speed;
+            float speed = path.Belt.Speed;
             for (int i = items.Count - 1; i >= 0; i--)
             {
                 // Earlier iterations can remove items from this list through merging, so an index
@@ -249,7 +249,7 @@ internal sealed class BeltLoop
                     }
                 }
                 // Only the first path of a filter belt shares its first meter with the other path.
-                if (index == 0 && runs.Belt.IsFilter) want = Sibling(runs, item, want);
+                if (index == 0 && path.Belt.IsFilter) want = Sibling(path, item, want);
                 // With no holds on the run, the held and left marks are cleared so a hold from an
                 // earlier chaining cannot linger.
                 if (run.Holds.Count > 0) want = HoldAt(run, item, was, want, index, i);
@@ -259,13 +259,13 @@ internal sealed class BeltLoop
                 {
                     if (alone && !run.Loop && run.Kind == End.Join)
                     {
-                        Belt? narrower = run.Join!.Filter;
+                        Belt? filter = run.Join!.Filter;
                         // Within 0.4 m of the end, measured from the item's front edge, the filter
                         // at the end is told which item is coming and when.
-                        if (narrower != null && run.Total - want - item.Half <= 0.4f)
+                        if (filter != null && run.Total - want - item.Half <= 0.4f)
                         {
-                            narrower.Coming = item;
-                            narrower.ComingAt = _now;
+                            filter.Coming = item;
+                            filter.ComingAt = _now;
                         }
                     }
                     if (alone && !run.Loop && want > EndLimit(run, item))
@@ -277,7 +277,7 @@ internal sealed class BeltLoop
                             if (HandOver(item, run.Join!, want - run.Total)) continue;
                             item.AtJoin = true;
                         }
-                        else if (run.Kind == End.Air && want > run.Total + EndReach && !_game.Speaks(runs))
+                        else if (run.Kind == End.Air && want > run.Total + EndReach && !_game.Speaks(path))
                         {
                             // An open end that won't take the item keeps it at the edge; after a
                             // few seconds there it is dropped.
@@ -294,7 +294,7 @@ internal sealed class BeltLoop
                         else if (run.Kind == End.Air && want > run.Total + EndReach)
                         {
                             item.Speed = speed;
-                            _game.Fell(item, run, runs.Tangent(runs.Length) * speed);
+                            _game.Fell(item, run, path.Tangent(path.Length) * speed);
                             continue;
                         }
                         // Walled and other ends stop the item at its end limit; an Air end may go
@@ -308,11 +308,11 @@ internal sealed class BeltLoop
                 // Speed is measured from the actual move, so an item held back reads slower; Rides
                 // uses this speed.
                 item.Speed = (want - was) / dt;
-                if (want != was) runs.Belt.Moved = true;
+                if (want != was) path.Belt.Moved = true;
                 float into = want - at;
                 // Past the end of this path, an item goes onto the next path of the run, or round
                 // a loop; on the last path of an open run it stays as it is.
-                if (into > runs.Length)
+                if (into > path.Length)
                 {
                     if (index < paths - 1 || run.Loop)
                     {
@@ -336,11 +336,11 @@ internal sealed class BeltLoop
                         item.Path.Belt.Moved = true;
                         // Moving to another belt is a crossing; staying on the same belt is just
                         // to keep going.
-                        if (item.Path.Belt != runs.Belt)
+                        if (item.Path.Belt != path.Belt)
                         {
-                            _game.Crossed(item, runs);
+                            _game.Crossed(item, path);
                             // Eases the item over the small jump between the two belts' lines.
-                            Vector3 bump = mid + runs.Tangent(runs.Length) * (want - was) - item.RideMiddle;
+                            Vector3 bump = mid + path.Tangent(path.Length) * (want - was) - item.RideMiddle;
                             // A jump between 0.005 m and 0.3 m is eased; a smaller one is not
                             // worth it, and a larger one is not eased over.
                             if (bump.sqrMagnitude > 0.000025f && bump.sqrMagnitude < 0.09f) _game.Ease(item, bump);
@@ -438,7 +438,7 @@ internal sealed class BeltLoop
     private float HoldAt(Run run, RidingItem item, float at, float to, int i, int k)
     {
         Hold? hold = null;
-        float at2 = 0f;
+        float holdAt = 0f;
         float wants = Mathf.Max(at, to);
         foreach (Hold held in run.Holds)
         {
@@ -449,7 +449,7 @@ internal sealed class BeltLoop
             // this step.
             if (at > heldAt + 0.001f || wants < heldAt) continue;
             hold = held;
-            at2 = heldAt;
+            holdAt = heldAt;
             break;
         }
         if (hold == null || !hold.Arch.Stands || !Merging)
@@ -480,7 +480,7 @@ internal sealed class BeltLoop
             return to;
         }
         // A held item goes no further than the merger, and never backwards.
-        return Mathf.Max(at, Mathf.Min(to, at2));
+        return Mathf.Max(at, Mathf.Min(to, holdAt));
     }
 
     /// <summary>
@@ -534,14 +534,14 @@ internal sealed class BeltLoop
         ItemDrop.ItemData onto = into.Item;
         // Only as many as fit move over: 30 onto a stack of 80 with a limit of 100 moves 20 and
         // leaves 10 on the item.
-        int into2 = Mathf.Min(onto.m_shared.m_maxStackSize - onto.m_stack, item.Item.m_stack);
-        onto.m_stack += into2;
+        int moved = Mathf.Min(onto.m_shared.m_maxStackSize - onto.m_stack, item.Item.m_stack);
+        onto.m_stack += moved;
         // A stack that grows is held again for its full time.
         into.HeldAt = _now;
         _game.Stacked(into);
-        if (into2 < item.Item.m_stack)
+        if (moved < item.Item.m_stack)
         {
-            item.Item.m_stack -= into2;
+            item.Item.m_stack -= moved;
             _game.Stacked(item);
             return false;
         }

@@ -46,7 +46,7 @@ public class BeltMover : MonoBehaviour
     /// <summary>
     /// Meters a second the belt carries a creature.
     /// </summary>
-    public float Speed = 0.6f;
+    public float Speed = BeltPiece.Speed;
 
     private const float LanePull = 1.5f;
     private const float WallSkin = 0.02f;
@@ -195,11 +195,11 @@ public class BeltMover : MonoBehaviour
         // Just off the belt, it counts only when standing near the belt's surface height.
         if (exited)
         {
-            Vector3 bound = frame.TransformPoint(new Vector3(Mathf.Clamp(local.x, -HalfSize.x, HalfSize.x), 0.44f, Mathf.Clamp(local.z, -HalfSize.z, HalfSize.z)));
-            float sway = creature.transform.position.y - bound.y;
+            Vector3 bound = frame.TransformPoint(new Vector3(Mathf.Clamp(local.x, -HalfSize.x, HalfSize.x), BeltPiece.TopY, Mathf.Clamp(local.z, -HalfSize.z, HalfSize.z)));
+            float above = creature.transform.position.y - bound.y;
             // Just off the belt, a creature counts only from ExitReach below the surface to twice
             // the zone's half height above it.
-            if (sway < -ExitReach || sway > 2f * HalfSize.y) return;
+            if (above < -ExitReach || above > 2f * HalfSize.y) return;
         }
 
         var nview = creature.GetComponent<ZNetView>();
@@ -328,8 +328,7 @@ public class BeltMover : MonoBehaviour
     {
         if (Turn != 0)
         {
-            Vector3 pull;
-            return CornerDirection(worldPos, out pull);
+            return CornerDirection(worldPos, out _);
         }
         return (Frame != null ? Frame : transform).forward * Direction;
     }

@@ -100,7 +100,7 @@ namespace ConveyorBelts
         private void BuildPaths()
         {
             // Just over the belt.
-            const float Top = 0.44f;
+            const float Top = BeltPiece.TopY;
 
             Vector3 up = Frame.up;
             int turn = Mover.Turn;
@@ -168,9 +168,9 @@ namespace ConveyorBelts
             // bounds are flat at the centre height.
             for (int i = 0; i < 4; ++i)
             {
-                Vector3 tag = ZoneCenter + new Vector3((i & 1) == 0 ? -extents.x : extents.x, 0f,
+                Vector3 corner = ZoneCenter + new Vector3((i & 1) == 0 ? -extents.x : extents.x, 0f,
                     (i & 2) == 0 ? -extents.z : extents.z);
-                bounds.Encapsulate(Frame.TransformPoint(tag));
+                bounds.Encapsulate(Frame.TransformPoint(corner));
             }
             return bounds;
         }

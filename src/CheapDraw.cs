@@ -204,8 +204,8 @@ namespace ConveyorBelts {
     private static void TakeSlats(Spot s) {
       var belt = s.Belt;
       var root = belt.Slats[0].parent;
-      var onHill = root.localToWorldMatrix;
-      s.C0 = onHill.GetColumn(0); s.C1 = onHill.GetColumn(1); s.C2 = onHill.GetColumn(2); s.C3 = onHill.GetColumn(3);
+      var toWorld = root.localToWorldMatrix;
+      s.C0 = toWorld.GetColumn(0); s.C1 = toWorld.GetColumn(1); s.C2 = toWorld.GetColumn(2); s.C3 = toWorld.GetColumn(3);
       Parts(belt.Slats[0], out s.SlatRel, out s.SlatGroups, s);
       s.SlatScale = new bool[s.SlatRel.Length];
       // Found once per belt, so Lay can take the shortcut without testing each frame.
@@ -227,7 +227,7 @@ namespace ConveyorBelts {
       s.LookSince = Time.frameCount - 1;
       // Only hide the old renderers while the new drawing is what is shown.
       if (On && !_old) foreach (var r in s.Renderers) r.enabled = false;
-      const float radius = 0.17f, distance = 0.25f;
+      const float radius = BeltPiece.PathRadius, distance = BeltPiece.RollerY;
       // The top end is lifted by distance + radius along the up column; the bottom end is flipped
       // and sits at distance - radius. These numbers must match the ones in Lay.
       var topEnd    = new Matrix4x4(s.C0, s.C1, s.C2, s.C1 * (distance + radius) + s.C3);
@@ -243,9 +243,9 @@ namespace ConveyorBelts {
     }
 
     private static Matrix4x4[] Times(Matrix4x4 m, Matrix4x4[] rel) {
-      var servo = new Matrix4x4[rel.Length];
-      for (int i = 0; i < rel.Length; i++) servo[i] = m * rel[i];
-      return servo;
+      var result = new Matrix4x4[rel.Length];
+      for (int i = 0; i < rel.Length; i++) result[i] = m * rel[i];
+      return result;
     }
 
     private static void Parts(Transform root, out Matrix4x4[] rel, out DrawGroup[] groups, Spot s) {
@@ -358,10 +358,10 @@ namespace ConveyorBelts {
         case CameraType.Reflection: {
         Draws++;
         long begun = System.Diagnostics.Stopwatch.GetTimestamp();
-        long thrown = 0;
+        long itemTime = 0;
         float now = Time.time;
         View(cam, out var eye, out float pixel, out float lod);
-        bool forever = BeltAnimator.Everywhere;
+        bool everywhere = BeltAnimator.Everywhere;
         int every = BeltLook.ChevronEvery?.Value ?? 4;
         float ahead = Mathf.Clamp(now - Time.fixedTime, 0f, Time.fixedDeltaTime);
         int frame = Time.frameCount;
@@ -374,19 +374,19 @@ namespace ConveyorBelts {
             float range = Vector3.Distance(eye, s.Center);
             // When belts are drawn everywhere, pitch is zero, so any movement at all relays the
             // poses.
-            float pitch = forever ? 0f : range * pixel;
+            float pitch = everywhere ? 0f : range * pixel;
             if (s.Belt && DrawSlats) {
               Move(s, now);
               if (s.LookChanged && frame > s.LookSince) ReadLook(s);
               // A spot's poses are laid again when the slats moved more than a pixel's worth or the
               // marker spacing changed.
-              float turn = Mathf.Abs(s.Belt.Travel - s.Laid);
+              float moved = Mathf.Abs(s.Belt.Travel - s.Laid);
               // The distance is taken the short way round the loop, so a wrap from near LoopLength
               // back to 0 counts as a small move.
-              turn = Mathf.Min(turn, s.Belt.LoopLength - turn);
+              moved = Mathf.Min(moved, s.Belt.LoopLength - moved);
               // The && binds first: a small move only relays a spot that is within 80 units or
               // when drawing everywhere. A first lay or a new marker spacing always relays.
-              if (float.IsNaN(s.Laid) || s.Every != every || turn > pitch && (forever || range <= 80f)) Lay(s, every);
+              if (float.IsNaN(s.Laid) || s.Every != every || moved > pitch && (everywhere || range <= BeltAnimator.Far)) Lay(s, every);
               if (s.HasLook) {
                 for (int g = 0; g < s.SlatOwn.Length; g++) s.SlatOwn[g].Add(s.SlatWorld[g], s.SlatWorld[g].Length, s.Min, s.Max);
                 if (s.MarkWorld != null) for (int g = 0; g < s.MarkOwn.Length; g++)
@@ -402,7 +402,7 @@ namespace ConveyorBelts {
               foreach (var path in s.Paths.Paths) {
                 foreach (var it in path.Items) {
                   var look = it.Kind.Look ?? ItemLook.Of(it.Kind);
-                  if (look.CullOver > 0 && !forever) {
+                  if (look.CullOver > 0 && !everywhere) {
                     // The cull distance grows with the item's scale and the detail factor. An
                     // orthographic camera gets an infinite factor and never culls.
                     float limit = look.CullOver * it.Scale * lod;
@@ -420,7 +420,7 @@ namespace ConveyorBelts {
                   }
                 }
               }
-              thrown += System.Diagnostics.Stopwatch.GetTimestamp() - clock;
+              itemTime += System.Diagnostics.Stopwatch.GetTimestamp() - clock;
             }
           }
           // The arrangement is rebuilt only when the cell changed.
@@ -432,9 +432,9 @@ namespace ConveyorBelts {
         }
         if (DrawItems) foreach (var f in Falls) {
           if (!Sees(f.At)) continue;
-          var fSpan = Vector3.one * Reach;
+          var half = Vector3.one * Reach;
           for (int g = 0; g < f.Groups.Length; g++)
-            f.Groups[g].Add(f.Drawn[g], f.At - fSpan, f.At + fSpan);
+            f.Groups[g].Add(f.Drawn[g], f.At - half, f.At + half);
         }
         // How long the slats and the items took, and what the last frame came to.
         long saw = System.Diagnostics.Stopwatch.GetTimestamp();
@@ -452,8 +452,8 @@ namespace ConveyorBelts {
         LastItems = inFlight;
         long done = System.Diagnostics.Stopwatch.GetTimestamp();
         // Item time is measured inside the spot loop and taken out of the belt time here.
-        BeltTicks += saw - begun - thrown;
-        ItemTicks += thrown;
+        BeltTicks += saw - begun - itemTime;
+        ItemTicks += itemTime;
         CallTicks += done - saw; return; }
         default: return;
       }
@@ -485,12 +485,12 @@ namespace ConveyorBelts {
         // zero adds nothing.
         Slack[i] = Reach + Mathf.Max(0f, Vector3.Dot(n, pulled));
       }
-      // tanHalf * 2 is the frustum's vertical size at unit distance.
-      float tanHalf = cam.orthographic ? 2f * cam.orthographicSize
+      // height is the frustum's vertical size at unit distance.
+      float height = cam.orthographic ? 2f * cam.orthographicSize
                                        : 2f * Mathf.Tan(cam.fieldOfView * Mathf.Deg2Rad * 0.5f);
       // Max(1, ...) avoids dividing by zero when the camera has no pixel height yet.
-      pixel = tanHalf / Mathf.Max(1, cam.pixelHeight);
-      lod = cam.orthographic ? float.PositiveInfinity : QualitySettings.lodBias / tanHalf;
+      pixel = height / Mathf.Max(1, cam.pixelHeight);
+      lod = cam.orthographic ? float.PositiveInfinity : QualitySettings.lodBias / height;
     }
 
     private static bool Sees(Vector3 at) {
@@ -531,7 +531,7 @@ namespace ConveyorBelts {
         for (int g = 0; g < s.MarkRel.Length; g++) s.MarkWorld[g] = new Matrix4x4[s.Marks];
       }
       float loop = belt.LoopLength, spacing = loop / count, travel = belt.Travel, span = belt.Span;
-      float half = span / 2, radius = 0.17f, distance = 0.25f, turn = Mathf.PI * radius;
+      float half = span / 2, radius = BeltPiece.PathRadius, distance = BeltPiece.RollerY, turn = Mathf.PI * radius;
       var c0 = s.C0; var c1 = s.C1; var c2 = s.C2; var c3 = s.C3;
       var slats = s.SlatWorld;
       for (int i = 0; i < count; i++) {
@@ -540,24 +540,24 @@ namespace ConveyorBelts {
         // always below it.
         if (at >= loop) at -= loop;
         bool drawn = marked && i % every == 0;
-        Matrix4x4[] top = null, bottom = null;
+        Matrix4x4[] slatRun = null, markRun = null;
         float along = 0, round = 0;
         // The loop runs as the top straight (span), the far wheel (pi * radius, about 0.534), the
         // bottom straight (span), then the near wheel.
-        if (at < span) { top = s.SlatTop; bottom = s.MarkTop; along = -half + at; }
+        if (at < span) { slatRun = s.SlatTop; markRun = s.MarkTop; along = -half + at; }
         else if ((at -= span) < turn) round = at / radius;
-        else if ((at -= turn) < span) { bottom = s.MarkBottom; top = s.SlatBottom; along = half - at; }
+        else if ((at -= turn) < span) { markRun = s.MarkBottom; slatRun = s.SlatBottom; along = half - at; }
         else round = Mathf.PI + (at - span) / radius;
-        if (top != null) {
+        if (slatRun != null) {
           float ox = c2.x * along, oy = c2.y * along, oz = c2.z * along;
-          for (int g = 0; g < top.Length; g++) {
+          for (int g = 0; g < slatRun.Length; g++) {
             ref var m = ref slats[g][i];
-            m = top[g];
+            m = slatRun[g];
             m.m03 += ox; m.m13 += oy; m.m23 += oz;
           }
-          if (drawn) for (int g = 0; g < bottom.Length; g++) {
+          if (drawn) for (int g = 0; g < markRun.Length; g++) {
             ref var m = ref s.MarkWorld[g][i / every];
-            m = bottom[g];
+            m = markRun[g];
             m.m03 += ox; m.m13 += oy; m.m23 += oz;
           }
         } else {
@@ -567,16 +567,16 @@ namespace ConveyorBelts {
           // At angle 0 this is 0.42 (distance + radius), the top's height; at pi it is 0.08, the
           // bottom's height. So the wheels meet both straights without a jump.
           float sx = distance + radius * cos, sz = (round < Mathf.PI ? half : -half) + radius * sin;
-          var cosY = c1 * cos + c2 * sin;
-          var cosZ = c2 * cos - c1 * sin;
-          var at2  = c1 * sx + c2 * sz + c3;
-          var corner = new Matrix4x4(c0, cosY, cosZ, at2);
+          var turnedY = c1 * cos + c2 * sin;
+          var turnedZ = c2 * cos - c1 * sin;
+          var origin = c1 * sx + c2 * sz + c3;
+          var corner = new Matrix4x4(c0, turnedY, turnedZ, origin);
           for (int g = 0; g < s.SlatRel.Length; g++) {
             var m = s.SlatRel[g];
             // A pure-scale part can have its scale multiplied straight into the turned columns,
             // which saves a full matrix product per part.
             slats[g][i] = s.SlatScale[g]
-              ? new Matrix4x4(c0 * m.m00, cosY * m.m11, cosZ * m.m22, at2)
+              ? new Matrix4x4(c0 * m.m00, turnedY * m.m11, turnedZ * m.m22, origin)
               : corner * m;
           }
           if (drawn) for (int g = 0; g < s.MarkRel.Length; g++) s.MarkWorld[g][i / every] = corner * s.MarkRel[g];

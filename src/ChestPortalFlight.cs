@@ -31,26 +31,26 @@ namespace ConveyorBelts
 
             // Each end is set up on its own, so a portal whose host or mouth is gone still lets
             // the other half play.
-            if (Ends(from, out var out_, out var aOpening, out var aMouth, out var aFace))
+            if (Ends(from, out var fromLook, out var aOpening, out var aMouth, out var aFace))
             {
-                out_.Went++; out_.HostPoint = aOpening;
+                fromLook.Went++; fromLook.HostPoint = aOpening;
                 var rise = aOpening + Vector3.up * Up;
                 var fly = Make(prefab);
                 // Starts at AtHost scale on the host's opening and swells to full size while
                 // rising Up metres.
                 fly.Add(Rise, t => Vector3.Lerp(aOpening, rise, Ease(t)), t => Mathf.Lerp(AtHost, 1f, t)); // swells as it rises
                 // Into the mouth and away down its leg of the path.
-                fly.Add(Dive, t => Bezier(rise, aMouth + aFace * Bow, aMouth, t), t => 1f - Ease(t), out_.Flash);
+                fly.Add(Dive, t => Bezier(rise, aMouth + aFace * Bow, aMouth, t), t => 1f - Ease(t), fromLook.Flash);
             }
 
-            if (Ends(to, out var in_, out var bOpening, out var bMouth, out var bFace))
+            if (Ends(to, out var toLook, out var bOpening, out var bMouth, out var bFace))
             {
-                in_.Came++; in_.HostPoint = bOpening;
+                toLook.Came++; toLook.HostPoint = bOpening;
                 var outAt = bMouth + bFace * Out;
                 var fly = Make(prefab);
                 // A leg with constant path and zero size keeps the item hidden for Rise + Dive +
                 // Gap = 0.8 s, so it emerges just after the first item vanishes.
-                fly.Add(Rise + Dive + Gap, t => bMouth, t => 0f, in_.Flash); // waits out the first flight, and there's a beat between the mouths
+                fly.Add(Rise + Dive + Gap, t => bMouth, t => 0f, toLook.Flash); // waits out the first flight, and there's a beat between the mouths
                 fly.Add(Grow, t => Vector3.Lerp(bMouth, outAt, Ease(t)), Ease);
                 // Out of the mouth, up and over, and down into the host's opening.
                 fly.Add(Hop, t => Bezier(outAt, (outAt + bOpening) / 2f + Vector3.up * HopUp, bOpening, t),

@@ -95,7 +95,7 @@ namespace ConveyorBelts
         // Nearest host piece behind the portal, on its own line.
         private Piece FindHost()
         {
-            Piece find = null;
+            Piece nearest = null;
             var best = float.MaxValue;
             // Casts 1.2 back from 0.5 in front of the portal, so a host up to 0.7 behind its
             // origin is found; only pieces with a ChestPortal kind count.
@@ -104,9 +104,9 @@ namespace ConveyorBelts
                 if (!hit.collider || hit.collider.isTrigger) continue;
                 var piece = hit.collider.GetComponentInParent<Piece>();
                 if (!piece || hit.distance >= best || ChestPortal.KindOf(piece.gameObject) == ChestPortal.HostKind.None) continue;
-                find = piece; best = hit.distance;
+                nearest = piece; best = hit.distance;
             }
-            return find;
+            return nearest;
         }
 
         // First point on the host along a ray given in the portal's own space, or null.

@@ -87,7 +87,7 @@ namespace ConveyorBelts
                 var col = i % 4;
                 var row = i / 4;
                 var cx = x + col * (CardW + CardGap);
-                var cy = y + row * (CardH + 10f);
+                var cy = y + row * (CardH + CardGap);
                 if (i < cards.Count) Card(root, book, cards[i].Meal, i, cx, cy);
                 else
                 {
@@ -176,18 +176,18 @@ namespace ConveyorBelts
             var rows = 0f;
 
             // Grouped by station, so you order a table's meals together.
-            foreach (var at in Meals.All.GroupBy(m => m.Station))
+            foreach (var station in Meals.All.GroupBy(m => m.Station))
             {
                 // Known meals come first within each station, so dark tiles gather at the end.
-                var known = at.OrderBy(m => Meals.Known(player, m) ? 0 : 1).ToList();
-                var have = known.Count(m => Meals.Known(player, m));
-                Label(grid, $"{at.Key} <color=grey>({have} of {known.Count} known)</color>", 14, 0, rows, 400, 22, Color.white);
+                var meals = station.OrderBy(m => Meals.Known(player, m) ? 0 : 1).ToList();
+                var have = meals.Count(m => Meals.Known(player, m));
+                Label(grid, $"{station.Key} <color=grey>({have} of {meals.Count} known)</color>", 14, 0, rows, 400, 22, Color.white);
                 rows += 24f;
-                for (var i = 0; i < known.Count; i++)
-                    AddTile(grid, book, known[i], Meals.Known(player, known[i]),
+                for (var i = 0; i < meals.Count; i++)
+                    AddTile(grid, book, meals[i], Meals.Known(player, meals[i]),
                         (i % cols) * (Tile + TileGap), rows + (i / cols) * (Tile + TileGap));
                 // Rows are rounded up, so 11 meals at 10 a row take two rows.
-                rows += ((known.Count + cols - 1) / cols) * (Tile + TileGap) + 6f;
+                rows += ((meals.Count + cols - 1) / cols) * (Tile + TileGap) + 6f;
             }
             // The content is sized to the laid-out rows so the scroll view can reach the last
             // group.

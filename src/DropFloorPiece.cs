@@ -59,14 +59,14 @@ internal static class DropFloorPiece
         Transform look = new GameObject("DropFloor").transform;
         look.SetParent(root, false);
         // Puts the top of the 0.12-high rim boards level with the floor top.
-        const float ties = Top - 0.12f / 2f;
+        const float rimY = Top - 0.12f / 2f;
         foreach (float side in new[] { -1f, 1f })
         {
             // Boards along both X sides span the full 2 m; the Z-side boards are shortened by two
             // rim widths so the corners do not overlap.
-            PieceBuilder.Box(look, "rim", box, wood, new Vector3(side * (1f - Rim / 2f), ties, 0f),
+            PieceBuilder.Box(look, "rim", box, wood, new Vector3(side * (1f - Rim / 2f), rimY, 0f),
                              new Vector3(Rim, 0.12f, 2f));
-            PieceBuilder.Box(look, "rim", box, wood, new Vector3(0f, ties, side * (1f - Rim / 2f)),
+            PieceBuilder.Box(look, "rim", box, wood, new Vector3(0f, rimY, side * (1f - Rim / 2f)),
                              new Vector3(2f - 2f * Rim, 0.12f, Rim));
         }
 
@@ -98,11 +98,11 @@ internal static class DropFloorPiece
                 // Three marks are spaced 0.55 apart at z -0.55, 0 and 0.55; a single mark sits at
                 // the centre.
                 float z = rings == 1 ? 0f : (r - 1) * 0.55f;
-                Transform arrow = PieceBuilder.Mesh(flap, "mark", logMesh, logMat);
-                arrow.localRotation = Quaternion.Euler(90f, 0f, 0f);
-                arrow.localPosition = new Vector3(-sign * half / 2f, FlapThickness / 2f + 0.01f, z);
+                Transform mark = PieceBuilder.Mesh(flap, "mark", logMesh, logMat);
+                mark.localRotation = Quaternion.Euler(90f, 0f, 0f);
+                mark.localPosition = new Vector3(-sign * half / 2f, FlapThickness / 2f + 0.01f, z);
                 // Fixed scale flattening the log mesh into a thin mark on the board.
-                arrow.localScale = new Vector3(0.47169814f, 0.47169814f, 0.009090909f);
+                mark.localScale = new Vector3(0.47169814f, 0.47169814f, 0.009090909f);
             }
             zone.Flaps[side] = flap;
             zone.FlapSign[side] = sign;

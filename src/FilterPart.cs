@@ -73,7 +73,7 @@ namespace ConveyorBelts
             y += 30;
 
             var slots = new List<(Image icon, Text text, Button act, Button remove)>();
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < FilterList.MaxEntries; i++)
             {
                 var icon = Icon(root, left, y + i * 34, 30, 30);
                 var text = SettingsWindow.Label(root, "", 14, left + 36, y + i * 34, width - 130, 30, Color.white, TextAnchor.MiddleLeft);
@@ -81,7 +81,7 @@ namespace ConveyorBelts
                 var remove = SettingsWindow.Button(root, "x", left + width - 36, y + i * 34, 36, 30);
                 slots.Add((icon, text, act, remove));
             }
-            y += 8 * 34 + 8;
+            y += FilterList.MaxEntries * 34 + 8;
 
             // Swap flips what the list does, Clear empties it.
             var swap = SettingsWindow.Button(root, "", left, y, width * 0.63f, 34);
@@ -95,7 +95,7 @@ namespace ConveyorBelts
 
             _w.OnRefresh(() => {
                 var entries = _list.Entries;
-                count.text = $"On the {_noun} ({entries.Count}/8)";
+                count.text = $"On the {_noun} ({entries.Count}/{FilterList.MaxEntries})";
 
                 for (int i = 0; i < slots.Count; i++)
                 {
@@ -186,7 +186,7 @@ namespace ConveyorBelts
                 string id = PersonalFamilies.Make();
                 if (id != null) Open(id, personal: true);
                 else Player.m_localPlayer?.Message(MessageHud.MessageType.Center,
-                    string.Format("You have made {0} families. Delete one first.", 50));
+                    string.Format("You have made {0} families. Delete one first.", PersonalFamilies.MaxOwn));
             });
 
             // The whole rows column, so the mouse wheel scrolls it.
@@ -304,7 +304,7 @@ namespace ConveyorBelts
             bar.onValueChanged.AddListener(v => { offset = Mathf.RoundToInt(v); Redraw(); });
             // Each wheel step moves three rows. The offset may overshoot here because Redraw
             // clamps it into 0..over.
-            window.GetComponent<WheelArea>().OnWheel = new Action<int>(step => { offset += 3 * step; Redraw(); });
+            window.GetComponent<WheelArea>().OnWheel = step => { offset += 3 * step; Redraw(); };
             _w.OnRefresh(Redraw);
             Show();
         }
@@ -314,7 +314,7 @@ namespace ConveyorBelts
             var copy = _list.Entries;
             // A duplicate entry, or a list that already holds eight, leaves the list unchanged,
             // matching the eight slots drawn by BuildList.
-            if (copy.Contains(entry) || copy.Count >= 8) return;
+            if (copy.Contains(entry) || copy.Count >= FilterList.MaxEntries) return;
 
             // A family goes on as a copy of the player's own version.
             if (entry.StartsWith("f:"))
@@ -395,21 +395,20 @@ namespace ConveyorBelts
             y += 36;
 
             // The members, MemberRows by MemberCols at a time.
-            float margin = width - 24;
-            float half = margin / 2;
+            float gridWidth = width - 24;
+            float half = gridWidth / 2;
             float line = 30;
 
             var members = new GameObject("members", typeof(RectTransform), typeof(Image), typeof(WheelArea));
             members.transform.SetParent(root, false);
-            SettingsWindow.Place(members, x, y, margin, MemberRows * line);
+            SettingsWindow.Place(members, x, y, gridWidth, MemberRows * line);
             members.GetComponent<Image>().color = new Color(0, 0, 0, 0.2f);
             var cells = new List<(Image icon, Text text, Button remove)>();
             for (int i = 0; i < MemberRows * MemberCols; i++)
             {
-                int cell = i;
-                var icon = Icon(members.transform, cell % MemberCols * half + 4, cell / MemberCols * line + 2, 26, 26);
-                var text = SettingsWindow.Label(members.transform, "", 13, cell % MemberCols * half + 34, cell / MemberCols * line, half - 74, line, Color.white, TextAnchor.MiddleLeft);
-                var remove = SettingsWindow.Button(members.transform, "x", cell % MemberCols * half + half - 38, cell / MemberCols * line + 2, 32, line - 4);
+                var icon = Icon(members.transform, i % MemberCols * half + 4, i / MemberCols * line + 2, 26, 26);
+                var text = SettingsWindow.Label(members.transform, "", 13, i % MemberCols * half + 34, i / MemberCols * line, half - 74, line, Color.white, TextAnchor.MiddleLeft);
+                var remove = SettingsWindow.Button(members.transform, "x", i % MemberCols * half + half - 38, i / MemberCols * line + 2, 32, line - 4);
                 cells.Add((icon, text, remove));
             }
             var memberBar = ScrollBar(root, x + width - 20, y, 20, MemberRows * line - 4);
@@ -505,15 +504,15 @@ namespace ConveyorBelts
                 // A failed edit leaves a message that stays until the next successful edit. A game
                 // family is limited by its number of changes, the player's own by its size.
                 full = did ? null : preset
-                    ? string.Format("Full: a family keeps at most {0} changes to the game's list. Reset it, or take a change back.", 100)
-                    : string.Format("Full: a family holds at most {0} items.", 100);
+                    ? string.Format("Full: a family keeps at most {0} changes to the game's list. Reset it, or take a change back.", FilterList.MaxMembers)
+                    : string.Format("Full: a family holds at most {0} items.", FilterList.MaxMembers);
                 redraw();
             }
             search.onValueChanged.AddListener(s => { _pageSearch = s; redraw(); });
             memberBar.onValueChanged.AddListener(v => { offset = Mathf.RoundToInt(v); redraw(); });
             // The wheel moves the offset by MemberCols lines per step, while the scroll bar moves
             // it one line at a time. Either way, redraw clamps the offset to over.
-            members.GetComponent<WheelArea>().OnWheel = new Action<int>(step => { offset += MemberCols * step; redraw(); });
+            members.GetComponent<WheelArea>().OnWheel = step => { offset += MemberCols * step; redraw(); };
             _w.OnRefresh(redraw);
         }
 

@@ -134,7 +134,7 @@ namespace ConveyorBelts
             // The creature stops HoldInset short of the far end, so it is ground there and not
             // carried off the belt.
             float holdAt = HalfSize.z - HoldInset;
-            float speed = _mover ? _mover.Speed : 0.6f;
+            float speed = _mover ? _mover.Speed : BeltPiece.Speed;
             float step = Mathf.Min(speed * Time.fixedDeltaTime, Mathf.Max(0f, holdAt - mine.Z));
             // Another creature just ahead blocks the step, so the held creatures queue up and do
             // not push into each other.

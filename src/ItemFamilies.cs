@@ -180,24 +180,24 @@ public static class ItemFamilies
     {
       // A conversion missing either end adds nothing, not even to the machine's own family.
       if (!from || !to) return;
-      // The family is null when the smelter has no full conversion; hr dereferences it, so that
+      // The family is null when the smelter has no full conversion; Add dereferences it, so that
       // guard must stay in step with this one.
-      hr(family, from.gameObject);
+      Add(family, from.gameObject);
       if (extra)
       {
-        hr(ores, from.gameObject);
-        hr(bars, to.gameObject);
+        Add(ores, from.gameObject);
+        Add(bars, to.gameObject);
       }
       if (to.name == "Coal")
-        hr(kilnWood, from.gameObject);
+        Add(kilnWood, from.gameObject);
     }
     // Only conversions that make something eaten count as raw and cooked food.
     void Cooks(ItemDrop raw, ItemDrop cooked)
     {
       // A conversion whose product is not a consumable counts as neither raw nor cooked food.
       if (!Eaten(cooked)) return;
-      hr(rawFood, raw.gameObject);
-      hr(cookedFood, cooked.gameObject);
+      Add(rawFood, raw.gameObject);
+      Add(cookedFood, cooked.gameObject);
     }
 
     foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
@@ -208,7 +208,7 @@ public static class ItemFamilies
       {
         bool ore = prefab.name == "smelter" || prefab.name == "blastfurnace";
         if (smelter.m_fuelItem)
-          hr(fuel, smelter.m_fuelItem.gameObject);
+          Add(fuel, smelter.m_fuelItem.gameObject);
         Family machine = smelter.m_conversion.Any(c => c.m_from && c.m_to) ? Machine(prefab) : null;
         foreach (Smelter.ItemConversion conversion in smelter.m_conversion)
         {
@@ -218,16 +218,16 @@ public static class ItemFamilies
       if (prefab.TryGetComponent(out CookingStation station))
       {
         if (station.m_fuelItem)
-          hr(fuel, station.m_fuelItem.gameObject);
+          Add(fuel, station.m_fuelItem.gameObject);
         Family machine = station.m_conversion.Any(c => c.m_from) ? Machine(prefab) : null;
         foreach (CookingStation.ItemConversion conversion in station.m_conversion)
         {
           if (!conversion.m_from) continue;
-          hr(machine, conversion.m_from.gameObject);
+          Add(machine, conversion.m_from.gameObject);
           Cooks(conversion.m_from, conversion.m_to);
           // Only fire-based stations count their inputs as raw meat.
           if (station.m_requireFire)
-            hr(rawMeat, conversion.m_from.gameObject);
+            Add(rawMeat, conversion.m_from.gameObject);
         }
       }
       if (prefab.TryGetComponent(out Fermenter fermenter))
@@ -236,24 +236,24 @@ public static class ItemFamilies
         foreach (Fermenter.ItemConversion conversion in fermenter.m_conversion)
         {
           if (!conversion.m_from) continue;
-          hr(machine, conversion.m_from.gameObject);
-          hr(meadBases, conversion.m_from.gameObject);
+          Add(machine, conversion.m_from.gameObject);
+          Add(meadBases, conversion.m_from.gameObject);
           Cooks(conversion.m_from, conversion.m_to);
         }
       }
       if (prefab.TryGetComponent(out Fireplace fireplace) && fireplace.m_fuelItem)
-        hr(fuel, fireplace.m_fuelItem.gameObject);
+        Add(fuel, fireplace.m_fuelItem.gameObject);
       // Whatever is spent to build a plant counts as its seed.
       if (
         prefab.TryGetComponent(out Plant plant))
       {
         if (prefab.TryGetComponent(out Piece build))
           foreach (Piece.Requirement requirement in build.m_resources)
-            if (requirement.m_resItem) hr(seeds, requirement.m_resItem.gameObject);
+            if (requirement.m_resItem) Add(seeds, requirement.m_resItem.gameObject);
         if (plant.m_grownPrefabs is not null)
           foreach (GameObject grown in plant.m_grownPrefabs)
             if (grown && grown.TryGetComponent(out Pickable pickable) && pickable.m_itemPrefab)
-              hr(crops, pickable.m_itemPrefab);
+              Add(crops, pickable.m_itemPrefab);
       }
     }
 
@@ -261,30 +261,30 @@ public static class ItemFamilies
     // are left out.
     foreach (GameObject prefab in ObjectDB.instance.m_items)
     {
-      if (!prefab || !prefab.TryGetComponent(out ItemDrop d2)) continue;
-      ItemDrop.ItemData.SharedData shared = d2.m_itemData.m_shared;
+      if (!prefab || !prefab.TryGetComponent(out ItemDrop drop)) continue;
+      ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
       // Skipped before any family, so an item without an icon never reaches valuables, gear or the
       // rest.
       if (shared.m_icons is null || shared.m_icons.Length == 0) continue;
       ItemDrop.ItemData.ItemType t = shared.m_itemType;
       if (t == ItemDrop.ItemData.ItemType.Consumable && shared.m_food > 0f)
-        hr(food, prefab);
+        Add(food, prefab);
       if (t == ItemDrop.ItemData.ItemType.Consumable && shared.m_isDrink && shared.m_food <= 0f)
-        hr(meads, prefab);
+        Add(meads, prefab);
       if (t == ItemDrop.ItemData.ItemType.Fish)
-        hr(fish, prefab);
+        Add(fish, prefab);
       if (shared.m_value > 0)
-        hr(valuables, prefab);
+        Add(valuables, prefab);
       if (t == ItemDrop.ItemData.ItemType.Trophy)
-        hr(trophies, prefab);
+        Add(trophies, prefab);
       if (t is ItemDrop.ItemData.ItemType.Ammo or ItemDrop.ItemData.ItemType.AmmoNonEquipable)
-        hr(ammo, prefab);
+        Add(ammo, prefab);
       if (shared.m_useDurability)
-        hr(gear, prefab);
+        Add(gear, prefab);
       if (!shared.m_teleportable)
-        hr(noPortal, prefab);
+        Add(noPortal, prefab);
       if (t == ItemDrop.ItemData.ItemType.Material)
-        hr(all, prefab);
+        Add(all, prefab);
     }
 
     // Eaten things made at a crafting station are cooked food too.
@@ -299,7 +299,7 @@ public static class ItemFamilies
     Logger.LogDebug("Item families: " + string.Join("; ", order.Select(f => $"{f.Name} {f.Members.Count}")));
   }
 
-  internal static void hr(Family f, GameObject item)
+  internal static void Add(Family f, GameObject item)
   {
     // A missing item is ignored, but a null family is not.
     if (item) f.Members.Add(item.name);

@@ -63,10 +63,10 @@ public class ItemFilter : MonoBehaviour, Hoverable, Interactable
     GameObject itemPrefab = item.m_dropPrefab;
     if (!itemPrefab) return false;
     // A trophy stands for the creatures that drop it.
-    string prefab = Kinds().ContainsKey(itemPrefab.name) ? "c:" + itemPrefab.name : "i:" + itemPrefab.name;
+    string entry = Kinds().ContainsKey(itemPrefab.name) ? "c:" + itemPrefab.name : "i:" + itemPrefab.name;
     List<string> list = Entries;
     string name = Localization.instance.Localize(item.m_shared.m_name);
-    if (list.Contains(prefab))
+    if (list.Contains(entry))
     {
       user.Message(MessageHud.MessageType.Center, name + " is on the list already", 0, null);
     }
@@ -77,10 +77,10 @@ public class ItemFilter : MonoBehaviour, Hoverable, Interactable
     }
     else
     {
-      list.Add(prefab);
+      list.Add(entry);
       SetEntries(list);
       user.Message(MessageHud.MessageType.Center,
-        (prefab.StartsWith("c:") ? "Added the creature of " : "Added ") + name, 0, null);
+        (entry.StartsWith("c:") ? "Added the creature of " : "Added ") + name, 0, null);
     }
     return true;
   }

@@ -163,7 +163,7 @@ namespace ConveyorBelts
     /// <summary>
     /// More than 5 units from the root (25 is 5 squared).
     /// </summary>
-    internal static bool Far(Vector3 middle) => middle.sqrMagnitude > 25f;
+    internal static bool Far(Vector3 middle) => middle.sqrMagnitude > FarFrom * FarFrom;
 
     private static Vector3 Local(Collider c, out Vector3 center)
     {
@@ -172,10 +172,10 @@ namespace ConveyorBelts
         case BoxCollider box: center = box.center; return box.size;
         case CapsuleCollider cap:
           center = cap.center;
-          Vector3 cap2 = Vector3.one * cap.radius * 2f;
+          Vector3 size = Vector3.one * cap.radius * 2f;
           // The capsule's long side is its height, but never shorter than its diameter.
-          cap2[cap.direction] = Mathf.Max(cap.height, cap.radius * 2f);
-          return cap2;
+          size[cap.direction] = Mathf.Max(cap.height, cap.radius * 2f);
+          return size;
         case SphereCollider sphere: center = sphere.center; return Vector3.one * sphere.radius * 2f;
         case MeshCollider mesh when mesh.sharedMesh:
           center = mesh.sharedMesh.bounds.center;

@@ -160,7 +160,7 @@ namespace ConveyorBelts
       {
         item.ShownTurn = Quaternion.RotateTowards(item.ShownTurn, turn, TurnSpeed * gap);
         // Size eases at 2 per second, so going from 1 to 0.5 takes a quarter second.
-        item.ShownShrink = Mathf.MoveTowards(item.ShownShrink, shrink, 2f * gap);
+        item.ShownShrink = Mathf.MoveTowards(item.ShownShrink, shrink, ShrinkSpeed * gap);
       }
       item.Offset = Vector3.MoveTowards(item.Offset, Vector3.zero, Ease(item) * gap);
       if (item.Offset == Vector3.zero)
@@ -196,7 +196,7 @@ namespace ConveyorBelts
       if (!(item.EaseSpeed > 0f))
       {
         // A speed of zero or less, or NaN, falls back to 2 per second.
-        return 2f;
+        return SinkSpeed;
       }
       return item.EaseSpeed;
     }
@@ -363,7 +363,7 @@ namespace ConveyorBelts
         }
         Vector3 position = item.Position;
         // Beyond 50 units from the eye (2500 is 50 squared) the lights go back to the pool.
-        if ((position - eye).sqrMagnitude > 2500f)
+        if ((position - eye).sqrMagnitude > LightReach * LightReach)
         {
           ItemLook.GiveLights(item);
           continue;
@@ -412,8 +412,7 @@ namespace ConveyorBelts
         // Renderers in any lower detail level are skipped so only the finest one is drawn...
         for (int i = 1; i < lods.Length; i++)
         {
-          Renderer[] renderers = lods[i].renderers;
-          foreach (Renderer renderer in renderers)
+          foreach (Renderer renderer in lods[i].renderers)
           {
             if (renderer)
             {
@@ -423,8 +422,7 @@ namespace ConveyorBelts
         }
         if (lods.Length != 0)
         {
-          Renderer[] renderers = lods[0].renderers;
-          foreach (Renderer kept in renderers)
+          foreach (Renderer kept in lods[0].renderers)
           {
             if (kept)
             {
@@ -555,9 +553,9 @@ namespace ConveyorBelts
     private static GameObject Copy(GameObject prefab, bool glint)
     {
       _ = Root;
-      GameObject gameObject = Object.Instantiate(prefab, _hold, worldPositionStays: false);
-      gameObject.name = prefab.name + (glint ? "_glint" : "_lights");
-      Transform root = gameObject.transform;
+      GameObject copy = Object.Instantiate(prefab, _hold, worldPositionStays: false);
+      copy.name = prefab.name + (glint ? "_glint" : "_lights");
+      Transform root = copy.transform;
       bool Keep(Component c)
       {
         if (c is Transform)
@@ -578,7 +576,7 @@ namespace ConveyorBelts
         // the root.
         return particles || c is Light || c is LightLod || c is LightFlicker;
       }
-      foreach (Transform transform in gameObject.GetComponentsInChildren<Transform>(true))
+      foreach (Transform transform in copy.GetComponentsInChildren<Transform>(true))
       {
         // Inactive children go first so they never count among kept components.
         if (transform && transform != root && !transform.gameObject.activeSelf)
@@ -591,7 +589,7 @@ namespace ConveyorBelts
         while (root.childCount > 0) Object.DestroyImmediate(root.GetChild(0).gameObject);
       }
       List<Component> doomed = new List<Component>();
-      foreach (Component component in gameObject.GetComponentsInChildren<Component>(true))
+      foreach (Component component in copy.GetComponentsInChildren<Component>(true))
       {
         if (component && !Keep(component))
         {
@@ -602,7 +600,7 @@ namespace ConveyorBelts
       // particle renderers after their systems), so Unity never refuses a removal.
       doomed.Sort((a, b) => DestroyRank(a).CompareTo(DestroyRank(b)));
       foreach (Component c in doomed) if (c) Object.DestroyImmediate(c);
-      Transform[] all = gameObject.GetComponentsInChildren<Transform>(true);
+      Transform[] all = copy.GetComponentsInChildren<Transform>(true);
       // Walks from the last transform backward so children empty out before their parents are
       // checked.
       for (int i = all.Length - 1; i >= 0; i--)
@@ -615,8 +613,8 @@ namespace ConveyorBelts
         }
       }
       // Scale is reset here; lights get the item's size when handed out.
-      gameObject.transform.localScale = Vector3.one;
-      return gameObject;
+      copy.transform.localScale = Vector3.one;
+      return copy;
     }
 
     private struct Part

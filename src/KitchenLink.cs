@@ -213,7 +213,7 @@ namespace ConveyorBelts
         {
             Path lie = from ? Runs.PathOf(from, point, out _) : null;
             HashSet<Path> seen = new HashSet<Path>();
-            int sent = 0, held = 0, short_ = 0;
+            int sent = 0, held = 0, shortfall = 0;
             Path next;
             // The seen set stops the walk on a belt that loops back on itself.
             for (; lie != null && seen.Add(lie); lie = next)
@@ -234,7 +234,7 @@ namespace ConveyorBelts
                         // on the paths walked so far. If links ahead ask 5 in all and 2 ride ahead
                         // of the last of them, 3 is short. Items seen after the last asking link
                         // do not lower it.
-                        short_ = sent - held;
+                        shortfall = sent - held;
                         asked = true;
                     }
                 }
@@ -248,7 +248,7 @@ namespace ConveyorBelts
                 // piece it goes down path 0.
                 next = filter != null ? filter.Paths[filter.Piece ? filter.Piece.Choose(name) : 0] : end.To;
             }
-            return Mathf.Max(0, short_);
+            return Mathf.Max(0, shortfall);
         }
         // What the raws in the store would make, less what the move under way uses, for the meals
         // the planner wants.
@@ -509,14 +509,14 @@ namespace ConveyorBelts
             FoodStation.Slots slots = (FoodStation.Slots)_station;
             // The count is re-read at the hit because slots may have filled since the move
             // started. Raws beyond that count stay in the store.
-            int took = slots.FreeSlots;
+            int free = slots.FreeSlots;
             foreach (string raw in raws)
             {
-                if (took <= 0) break;
+                if (free <= 0) break;
                 // A raw that has left the store since the move started is skipped.
                 if (store.NextRaw(n => n == raw) is not { } put) continue;
                 slots.Put(put);
-                --took;
+                --free;
                 _changed = true;
             }
         }

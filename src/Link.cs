@@ -48,7 +48,7 @@ namespace ConveyorBelts
     private readonly List<TrashBox> _boxes = new List<TrashBox>();
 
     [NonSerialized]
-    private readonly Dictionary<ZDO, (uint Revision, float Until)> _waiting
+    private readonly Dictionary<ZDO, (uint Revision, float Since)> _waiting
       = new Dictionary<ZDO, (uint, float)>();
 
     // copies this link sent to chests it does not own, not yet saved
@@ -177,12 +177,12 @@ namespace ConveyorBelts
       if (!_nview || !_nview.IsValid() || !_power || !_power.Powered || Time.time < _nextTick)
         return;
 
-      _nextTick = Time.time + 0.1f;
+      _nextTick = Time.time + TickSeconds;
 
       // looking around is far slower than handing an item over
       if (Time.time >= _nextLook)
       {
-        _nextLook = Time.time + 1f / _power.Boost;
+        _nextLook = Time.time + LookSeconds / _power.Boost;
         Look();
       }
 
@@ -200,7 +200,7 @@ namespace ConveyorBelts
       FeedItems();
 
       if (_beltOut && Mode != LinkMode.In && Time.time >= _nextEmpty && EmptyChests())
-        _nextEmpty = Time.time + 1f / _power.Boost;
+        _nextEmpty = Time.time + EmptySeconds / _power.Boost;
     }
 
     // the machines, chests and trash boxes the link touches, the targets sorted
@@ -528,7 +528,7 @@ namespace ConveyorBelts
       if (!_sent.TryGetValue(zdo, out var sent))
         return inventory;
 
-      if (LoadedRevision(chest) != sent.Loaded || Time.time - sent.Time > 2f)
+      if (LoadedRevision(chest) != sent.Loaded || Time.time - sent.Time > SyncWait)
       {
         _sent.Remove(zdo);
         return inventory;
@@ -628,10 +628,10 @@ namespace ConveyorBelts
 
     private bool Waiting(ZDO zdo)
     {
-      if (!_waiting.TryGetValue(zdo, out var taken))
+      if (!_waiting.TryGetValue(zdo, out var wait))
         return false;
 
-      if (zdo.DataRevision != taken.Revision || Time.time - taken.Until > SyncWait)
+      if (zdo.DataRevision != wait.Revision || Time.time - wait.Since > SyncWait)
       {
         _waiting.Remove(zdo);
         return false;
@@ -702,11 +702,11 @@ namespace ConveyorBelts
     {
       foreach (var target in _targets)
       {
-        var machine = target is Smelter && target ? target.GetComponent<ZNetView>() : null;
-        if (!machine || !machine.IsValid())
+        var nview = target is Smelter && target ? target.GetComponent<ZNetView>() : null;
+        if (!nview || !nview.IsValid())
           continue;
 
-        yield return MachineRoom((Smelter)target, machine.GetZDO(), name, out _);
+        yield return MachineRoom((Smelter)target, nview.GetZDO(), name, out _);
       }
     }
 

@@ -145,10 +145,10 @@ namespace ConveyorBelts
             float floor = extents.Min(b => b.min.y);
             // Every collider whose bottom sits within half a unit of the lowest one counts as
             // ground; taller parts above that do not widen the footprint.
-            Bounds footprint = extents.First(b => b.min.y < floor + 0.5f);
+            Bounds footprint = extents.First(b => b.min.y < floor + FootReach);
             foreach (Bounds part in extents)
             {
-                if (part.min.y < floor + 0.5f)
+                if (part.min.y < floor + FootReach)
                 {
                     footprint.Encapsulate(part);
                 }
@@ -238,7 +238,7 @@ namespace ConveyorBelts
         {
             // Leaves the result alone when another prefix skipped the game's method, when snapping
             // is off, or when no ghost exists.
-            if (!__runOriginal || Enabled?.Value == false || !(bool)ghost)
+            if (!__runOriginal || Enabled?.Value == false || !ghost)
             {
                 return;
             }

@@ -70,9 +70,9 @@ namespace ConveyorBelts
         {
             // The kind's own half sizes are a floor; meshes can only widen them.
             var extents = new Vector3(kind.Half[0], kind.Half[1], kind.Half[2]);
-            var note = kind.Prefab.transform;
-            var inverse = note.worldToLocalMatrix;
-            var scale = note.lossyScale;
+            var root = kind.Prefab.transform;
+            var inverse = root.worldToLocalMatrix;
+            var scale = root.lossyScale;
 
             // LOD groups list every level's renderers; only the first level counts.
             var later = new HashSet<Renderer>();

@@ -96,7 +96,7 @@ namespace ConveyorBelts
                 return true;
 
             // Over the limit the family is left as it was.
-            if (edited.Stored > 100)
+            if (edited.Stored > FilterList.MaxMembers)
                 return false;
 
             FilterList.Edit(held, id, item, add);

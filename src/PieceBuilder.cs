@@ -172,7 +172,7 @@ namespace ConveyorBelts
         {
             // Centred at half the foot height, so its underside sits at y = 0.
             Box(look, "foot", box, wood,
-                new Vector3(0, 0.25f / 2, 0), new Vector3(1, FootHeight, 1));
+                new Vector3(0, FootHeight / 2, 0), new Vector3(1, FootHeight, 1));
         }
 
         // A post up the middle with a collider of its own; the piece's collider
@@ -188,7 +188,7 @@ namespace ConveyorBelts
             post.localScale = new Vector3(thickness / 0.53f, thickness / 0.53f, height / 2.2f);
             // Fits the piece's collider to the foot; the post's own collider follows on the next
             // line.
-            SetBox(collider, new Vector3(0, 0.25f / 2, 0), Quaternion.identity, new Vector3(1, FootHeight, 1));
+            SetBox(collider, new Vector3(0, FootHeight / 2, 0), Quaternion.identity, new Vector3(1, FootHeight, 1));
             Solid(root, "collider_post", collider.gameObject.layer,
                 new Vector3(0, height / 2, 0), new Vector3(thickness, height, thickness));
         }
@@ -227,13 +227,13 @@ namespace ConveyorBelts
 
         static bool FindMesh(string prefabName, string path, out Mesh mesh, out Material[] mats)
         {
-            GameObject prefab = Find(prefabName, path);
+            GameObject part = Find(prefabName, path);
             // The mesh and material come from the found child itself, so its path must point at
             // the object holding the MeshFilter and MeshRenderer.
-            mesh = prefab ? prefab.GetComponent<MeshFilter>().sharedMesh : null;
+            mesh = part ? part.GetComponent<MeshFilter>().sharedMesh : null;
             // Only the first material of the renderer is kept.
-            mats = prefab ? new[] { prefab.GetComponent<MeshRenderer>().sharedMaterial } : null;
-            return prefab;
+            mats = part ? new[] { part.GetComponent<MeshRenderer>().sharedMaterial } : null;
+            return part;
         }
 
         internal static GameObject Find(string prefabName, string path)

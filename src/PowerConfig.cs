@@ -138,9 +138,8 @@ namespace ConveyorBelts
                 // level 3.
                 return UpgraderCosts[Mathf.Clamp(node.Level, 1, 3) - 1].Value;
             }
-            ConfigEntry<float> entry;
             // Kinds with no bound cost take no power.
-            return Costs.TryGetValue(node.Kind, out entry) ? entry.Value : 0f;
+            return Costs.TryGetValue(node.Kind, out var entry) ? entry.Value : 0f;
         }
     }
 }

@@ -162,13 +162,13 @@ namespace ConveyorBelts
                 queue.Enqueue(by);
                 while (queue.Count > 0)
                 {
-                    int at_ = queue.Dequeue();
-                    foreach (int next in neighbours[at_])
-                        if (steps[next] < 0) { steps[next] = steps[at_] + 1; queue.Enqueue(next); }
+                    int current = queue.Dequeue();
+                    foreach (int next in neighbours[current])
+                        if (steps[next] < 0) { steps[next] = steps[current] + 1; queue.Enqueue(next); }
                     // Pieces that cannot take a boost still pass the search on, so an upgrader can
                     // reach past them.
-                    if (TakesBoost(Nodes[at_].Kind))
-                        reach.Add((steps[at_], Vector3.Distance(at[at_], at[by]), at_, by));
+                    if (TakesBoost(Nodes[current].Kind))
+                        reach.Add((steps[current], Vector3.Distance(at[current], at[by]), current, by));
                 }
             }
             // Ordering: fewest hops first, then the shorter straight-line distance, then position.
@@ -184,7 +184,7 @@ namespace ConveyorBelts
                 return c;
             });
             int cap = UpgraderConfig.Pieces.Value;
-            foreach (var (steps_, off, node, by) in reach)
+            foreach (var (hops, off, node, by) in reach)
             {
                 var target = Nodes[node];
                 var source = Nodes[by];
@@ -193,7 +193,7 @@ namespace ConveyorBelts
                 if (target.BoostedBy || source.Boosting >= cap) continue;
                 target.BoostedBy = source;
                 target.Boost = UpgraderConfig.Boost(source.Level);
-                target.Steps = steps_;
+                target.Steps = hops;
                 source.Boosting++;
             }
         }

@@ -74,7 +74,7 @@ namespace ConveyorBelts
         {
             var belt = GetComponent<BeltMover>();
             // 0.6 is the belt speed with no boost. At a 1.5 boost the belt runs at 0.9.
-            if (belt) belt.Speed = 0.6f * Boost;
+            if (belt) belt.Speed = BeltPiece.Speed * Boost;
         }
 
         internal Vector3[] SnapPositions()

@@ -274,9 +274,9 @@ namespace ConveyorBelts
                 var links = want.ConvertAll(q => q.Node);
                 // Power links are compared in the same order, so the power network is rebuilt only
                 // when a link really changed.
-                bool links_same = links.Count == p.Node.Links.Count;
-                for (int i = 0; links_same && i < links.Count; i++) links_same = links[i] == p.Node.Links[i];
-                if (links_same) continue;
+                bool sameLinks = links.Count == p.Node.Links.Count;
+                for (int i = 0; sameLinks && i < links.Count; i++) sameLinks = links[i] == p.Node.Links[i];
+                if (sameLinks) continue;
 
                 p.Node.Links.Clear();
                 p.Node.Links.AddRange(links);
@@ -320,7 +320,7 @@ namespace ConveyorBelts
             // Top is 2.55 m up the post's own up axis, so a tilted post is checked at its tilted
             // Top. 0.01 is a squared distance: within 0.1 m.
             return zdo != null && zdo.GetPrefab() == PostHash &&
-                (zdo.GetPosition() + zdo.GetRotation() * new Vector3(0f, 2.55f, 0f) - top).sqrMagnitude < 0.01f;
+                (zdo.GetPosition() + zdo.GetRotation() * new Vector3(0f, RopeDrivePostPiece.TopY, 0f) - top).sqrMagnitude < 0.01f;
         }
 
         // The post whose Top is at this spot, searched in the zone of the spot.

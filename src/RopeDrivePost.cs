@@ -218,18 +218,18 @@ namespace ConveyorBelts
 
             // A tied pair is cut, any other pair is tied.
             RopeDrive.Waiting = null;
-            string error;
+            string message;
             if (IsTied(waiting))
             {
                 // The cut goes out before the message is shown; each owner drops its half.
                 waiting.Cut(this);
-                error = "Rope cut";
+                message = "Rope cut";
             }
             else
             {
-                error = waiting.Tie(this) ?? "Rope tied";
+                message = waiting.Tie(this) ?? "Rope tied";
             }
-            user.Message(MessageHud.MessageType.Center, error);
+            user.Message(MessageHud.MessageType.Center, message);
             return true;
         }
 
@@ -330,8 +330,8 @@ namespace ConveyorBelts
 
             // Saved ropes not in the decided list are to posts not loaded here or not yet saved
             // back.
-            int out_of_sight = saved.Count - Ropes.Count;
-            if (out_of_sight > 0) line += $"\n  {out_of_sight} to a post out of sight";
+            int outOfSight = saved.Count - Ropes.Count;
+            if (outOfSight > 0) line += $"\n  {outOfSight} to a post out of sight";
 
             return line;
         }
@@ -343,24 +343,24 @@ namespace ConveyorBelts
             if (!PrivateArea.CheckAccess(transform.position, 0f, false, false)) return Localization.instance.Localize("$piece_noaccess");
 
             var waiting = RopeDrive.Waiting;
-            string text;
+            string hint;
             if (waiting == this)
             {
-                text = "[<color=yellow><b>$KEY_Use</b></color>] Cancel the rope. Press E on another post to tie it.";
+                hint = "[<color=yellow><b>$KEY_Use</b></color>] Cancel the rope. Press E on another post to tie it.";
             }
             else if (waiting && IsTied(waiting))
             {
-                text = "[<color=yellow><b>$KEY_Use</b></color>] Cut the rope to the waiting post";
+                hint = "[<color=yellow><b>$KEY_Use</b></color>] Cut the rope to the waiting post";
             }
             else if (waiting)
             {
-                text = $"[<color=yellow><b>$KEY_Use</b></color>] Tie a rope to the waiting post ({Vector3.Distance(Top.position, waiting.Top.position):0.#} m)";
+                hint = $"[<color=yellow><b>$KEY_Use</b></color>] Tie a rope to the waiting post ({Vector3.Distance(Top.position, waiting.Top.position):0.#} m)";
             }
             else
             {
-                text = "[<color=yellow><b>$KEY_Use</b></color>] Start a rope here (press it again on another post to tie or cut it)";
+                hint = "[<color=yellow><b>$KEY_Use</b></color>] Start a rope here (press it again on another post to tie or cut it)";
             }
-            return Localization.instance.Localize(text);
+            return Localization.instance.Localize(hint);
         }
     }
 }

@@ -522,7 +522,7 @@ internal static class Runs
             {
                 RaycastHit hit = Hits[i];
                 // Distances are measured from the end itself. A hit behind the end counts as
-                // distance 0 in line 485.
+                // distance 0 where wall is set below.
                 float d = hit.distance - StartNear;
                 if (d >= wall)
                 {
@@ -1043,10 +1043,10 @@ internal static class Runs
             BySource.Remove(s);
         }
     }
-    private static readonly System.Collections.Generic.HashSet<int> Listed = new System.Collections.Generic.HashSet<int>();
-    private static readonly System.Collections.Generic.HashSet<int> Flips = new System.Collections.Generic.HashSet<int>();
-    private static readonly System.Collections.Generic.List<(int Owner, float Off, float At)> Guesses = new System.Collections.Generic.List<(int, float, float)>();
-    private static readonly System.Collections.Generic.List<float> Places = new System.Collections.Generic.List<float>();
+    private static readonly HashSet<int> Listed = new HashSet<int>();
+    private static readonly HashSet<int> Flips = new HashSet<int>();
+    private static readonly List<(int Run, float At, float Place)> Guesses = new List<(int, float, float)>();
+    private static readonly List<float> Places = new List<float>();
 
     /// <summary>A riding item as a belt's saved or copied data holds it.</summary>
     internal struct Record { public int Id, Path; public int Prefab; public float Place; public bool Moving; public ZDOID From; public ItemDrop.ItemData Data; }
@@ -1193,12 +1193,12 @@ internal static class Runs
         }
         Now = Clock();
         // One fixed step, plus at most one more of what earlier frames could not step.
-        float step = (float)Time.fixedDeltaTime + CatchUp(ref Lost, (float)Time.fixedDeltaTime);
+        float step = Time.fixedDeltaTime + CatchUp(ref Lost, Time.fixedDeltaTime);
         foreach (BeltPaths piece in Pieces)
         {
             // A belt moves only when its mover is enabled, it is powered, and its object is valid
             // and owned by someone. Otherwise its speed is 0.
-            piece.Speed = (piece.Mover && ((Behaviour)piece.Mover).enabled && piece.Power && piece.Power.Powered && piece.View.IsValid() && piece.View.GetZDO().HasOwner()) ? piece.Mover.Speed : 0;
+            piece.Speed = (piece.Mover && piece.Mover.enabled && piece.Power && piece.Power.Powered && piece.View.IsValid() && piece.View.GetZDO().HasOwner()) ? piece.Mover.Speed : 0;
         }
         Loop.Merging = BeltMerge.On;
         Loop.Step(step, Time.time, Now);
@@ -1266,8 +1266,8 @@ internal static class Runs
 
     private static readonly System.Random rng = new System.Random();
 
-    private static readonly UnityEngine.RaycastHit[] Hits = new UnityEngine.RaycastHit[16];
-    private static readonly System.Collections.Generic.List<ZDO> zdos = new System.Collections.Generic.List<ZDO>();
+    private static readonly RaycastHit[] Hits = new RaycastHit[16];
+    private static readonly List<ZDO> zdos = new List<ZDO>();
     private static HashSet<int> pieceHashes;
     private static int wallMask;
     private static readonly AccessTools.FieldRef<List<ItemDrop>> Instances = AccessTools.StaticFieldRefAccess<List<ItemDrop>>(AccessTools.Field(typeof(ItemDrop), "s_instances"));

@@ -89,10 +89,10 @@ internal static class StationPlace
     foreach (var part in new[] { own, fire })
     {
       if (!part) continue;
-      var world = part.transform.worldToLocalMatrix;
+      var toLocal = part.transform.worldToLocalMatrix;
       foreach (var (renderer, mesh) in Kitbash.Near(part))
         Kitbash.Grow(ref box, ref measured, mesh.bounds,
-          world * renderer.transform.localToWorldMatrix);
+          toLocal * renderer.transform.localToWorldMatrix);
     }
     // With no mesh to measure, nothing is cached, so the next call tries again.
     if (!measured) return false;
@@ -113,7 +113,7 @@ internal static class StationPlace
   public static Spot Fit(Bounds own, float turn, Galley galley)
   {
     // Rotates about y; for example, turn 90 sends a corner (1, 0, 0) to (0, 0, -1).
-    float angle = turn * Mathf.Deg2Rad, spin = Mathf.Cos(angle), hold = Mathf.Sin(angle);
+    float angle = turn * Mathf.Deg2Rad, cos = Mathf.Cos(angle), sin = Mathf.Sin(angle);
     var swept = default(Bounds);
     // Bit 0 picks the x side, bit 1 the y side and bit 2 the z side, covering all eight corners of
     // the box.
@@ -122,15 +122,15 @@ internal static class StationPlace
       var corner = own.center + Vector3.Scale(own.extents,
         new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1,
           (i & 4) == 0 ? -1 : 1));
-      var turned = new Vector3(spin * corner.x + hold * corner.z,
-        corner.y, -hold * corner.x + spin * corner.z);
+      var turned = new Vector3(cos * corner.x + sin * corner.z,
+        corner.y, -sin * corner.x + cos * corner.z);
       if (i == 0) swept = new Bounds(turned, Vector3.zero);
       else swept.Encapsulate(turned);
     }
     // Far x edge meets StationBack; near z side sits 1.15 out from the belt line. Height is left
     // unchanged.
     var move = new Vector3(galley.StationBack - swept.max.x, 0f,
-      1.15f - swept.min.z);
+      Galley.StationNear - swept.min.z);
     swept.center += move;
     return new Spot(move, turn, swept);
   }

@@ -120,7 +120,7 @@ namespace ConveyorBelts
         private static string StationFor(KitchenLink kitchen, List<string> under, List<Piece> near,
                                          Vector3 ghost)
         {
-            string plain = null;
+            string closest = null;
             float across = float.MaxValue;
             foreach (string name in under)
             {
@@ -138,9 +138,9 @@ namespace ConveyorBelts
                 // Ties keep the kind listed first.
                 if (distance >= across) continue;
                 across = distance;
-                plain = name;
+                closest = name;
             }
-            return plain;
+            return closest;
         }
 
         private static float Flat(Vector3 p, Vector3 q) =>
@@ -149,8 +149,8 @@ namespace ConveyorBelts
         private static bool Food(string prefab)
         {
             // No scene means no prefab to look at, and the ghost is then treated as not food.
-            GameObject prefab_ = ZNetScene.instance ? ZNetScene.instance.GetPrefab(prefab) : null;
-            return prefab_ && FoodStation.On(prefab_);
+            GameObject go = ZNetScene.instance ? ZNetScene.instance.GetPrefab(prefab) : null;
+            return go && FoodStation.On(go);
         }
 
         // True when the same piece already stands where the ghost would.

@@ -140,8 +140,8 @@ namespace ConveyorBelts
                 // A point more than 3 m from a bin's centre is skipped before the transform.
                 if (!bin || (world - bin.transform.position).sqrMagnitude > 9f) continue;
                 Vector3 local = bin.transform.InverseTransformPoint(world);
-                if (Mathf.Abs(local.x) < TrashBin.HalfWidth && Mathf.Abs(local.z) < TrashBin.HalfDepth
-                    && local.y > ZoneBottom && local.y < TrashBin.HighRim + 1f) return bin;
+                if (Mathf.Abs(local.x) < HalfWidth && Mathf.Abs(local.z) < HalfDepth
+                    && local.y > ZoneBottom && local.y < HighRim + 1f) return bin;
             }
             return null;
         }
@@ -161,13 +161,13 @@ namespace ConveyorBelts
         /// Example: 0.94 by 0.225 by 0.44 half extents, from 0.06 m walls and -0.2 to 0.25 m
         /// heights.
         /// </summary>
-        private static readonly Vector3 ZoneHalf = new Vector3(TrashBin.HalfWidth - Inset, (VanishY - ZoneBottom) / 2f, TrashBin.HalfDepth - Inset);
+        private static readonly Vector3 ZoneHalf = new Vector3(HalfWidth - Inset, (VanishY - ZoneBottom) / 2f, HalfDepth - Inset);
         /// <summary>
         /// The far zone is a 0.15 m slab against the back wall, up to the high rim, catching items
         /// pushed against it.
         /// </summary>
-        private static readonly Vector3 FarCenter = new Vector3(0f, (ZoneBottom + HighRim) / 2f, TrashBin.HalfDepth - Inset - FarSlab / 2f);
-        private static readonly Vector3 FarHalf = new Vector3(TrashBin.HalfWidth - Inset, (HighRim - ZoneBottom) / 2f, FarSlab / 2f);
+        private static readonly Vector3 FarCenter = new Vector3(0f, (ZoneBottom + HighRim) / 2f, HalfDepth - Inset - FarSlab / 2f);
+        private static readonly Vector3 FarHalf = new Vector3(HalfWidth - Inset, (HighRim - ZoneBottom) / 2f, FarSlab / 2f);
         private static readonly Vector3 StopMin = new Vector3(-1f, -0.5f, -0.5f);
         private static readonly Vector3 StopMax = new Vector3(1f, 2.5f, 0.5f);
         /// <summary>

@@ -103,9 +103,9 @@ namespace ConveyorBelts
                 // The z walls are 0.12 m shorter so they fit between the x walls, two 0.06 m
                 // thicknesses.
                 PieceBuilder.Box(look, "wall", box, wood, new Vector3(0, height / 2f, sign * interior), new Vector3(BoxSize - 0.12f, height, Wall));
-                foreach (float sign2 in new float[] { -1f, 1f })
+                foreach (float zSign in new float[] { -1f, 1f })
                 {
-                    PieceBuilder.Box(look, "corner_post", box, wood, new Vector3(sign * side, height / 2f, sign2 * side), new Vector3(0.1f, height, 0.1f));
+                    PieceBuilder.Box(look, "corner_post", box, wood, new Vector3(sign * side, height / 2f, zSign * side), new Vector3(0.1f, height, 0.1f));
                 }
             }
             // The lid overhangs 0.02 m each side and sits on the walls, whose height stops one
@@ -165,11 +165,11 @@ namespace ConveyorBelts
             // snap points along both long edges
             for (int along = -1; along <= 1; along++)
             {
-                foreach (float sign2 in new float[] { -1f, 1f })
+                foreach (float zSign in new float[] { -1f, 1f })
                 {
                     // Three points per long edge, at -1, 0 and 1 m, lowered 0.1 m, match a belt's
                     // cell spacing.
-                    PieceBuilder.SnapPoint(build, new Vector3(along * half, -0.1f, sign2 * halfDepth));
+                    PieceBuilder.SnapPoint(build, new Vector3(along * half, -0.1f, zSign * halfDepth));
                 }
             }
             prefab.AddComponent<TrashBin>();
