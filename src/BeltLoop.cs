@@ -235,9 +235,8 @@ internal sealed class BeltLoop
                     // An item that would stack onto a held item ahead of it closes up without a gap
                     // and merges into it once it reaches it.
                     bool joins = ahead.Held && Joins(item, ahead);
-                    // Two items 0.2 and 0.3 wide leave a limit 0.25 + 0.5 * 0 ... i.e. half widths
-                    // plus Gap behind the item ahead; with no gap when it will merge into a held
-                    // stack.
+                    // Two items 0.2 and 0.3 wide stop 0.25 (their half widths) plus Gap behind
+                    // the item ahead; with no gap when it will merge into a held stack.
                     float limit = aheadAt - (ahead.Half + item.Half + (joins ? 0f : Gap));
                     if (want > limit || (joins && want >= limit))
                     {

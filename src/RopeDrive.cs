@@ -288,7 +288,7 @@ namespace ConveyorBelts
         /// <summary>
         /// Every pair in which each post saved the other: one rope per pair.
         /// The result is in an order every peer agrees on, because
-        /// PowerNetwork.Build has to be deterministic.
+        /// PowerNetwork.Rebuild has to be deterministic.
         /// </summary>
         public static List<KeyValuePair<ZDOID, ZDOID>> Ropes(Dictionary<ZDOID, List<ZDOID>> lists)
         {
